@@ -23,7 +23,7 @@ internal sealed class App
     public const string PortsStandardSavedMessage = "The standard ports are saved. The next Play uses them.";
     public const string PortsUnchangedMessage = "These ports are already the ones in use. Nothing was changed.";
 
-    public App(IHost host, Options opt, Action<string> echo)
+    public App(IHost host, Options opt, Action<string>? echo = null)
     {
         Host = host;
         Opt = opt;
@@ -102,7 +102,7 @@ internal sealed class App
             // C:\Games\X. TrimEnd keeps a root given as C:\Games\X\ from gaining a second
             // backslash. The root itself does not count as inside, and a null root or path never
             // matches. Case is ignored, as Windows paths ignore it.
-            try { return root != null && path != null && Path.GetFullPath(path).StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase); }
+            try { return root != null && path != null && Path.GetFullPath(path).StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); }
             catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { return true; }
         }
         return Under(Paths.GameLinkData) || Under(f.GamePluginsDir) || Under(f.GameLinkDir);

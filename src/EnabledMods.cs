@@ -5,13 +5,13 @@ using System.Text.Json.Nodes;
 namespace Titanfall2VR.Core;
 
 /// <summary>
-/// Reads and rewrites the VRGD.Motion section of enabled_mods.json.
+/// Reads and rewrites the EVROVO.Motion section of enabledmods.json.
 /// Pure: reads bytes, writes bytes.
 /// </summary>
 internal static class EnabledMods
 {
     /// <summary>
-    /// The mod versions registered under VRGD.Motion, or null when the file is
+    /// The mod versions registered under EVROVO.Motion, or null when the file is
     /// not valid JSON or the section is not a JSON object.
     /// </summary>
     public static List<string>? Versions(byte[] file)
@@ -21,7 +21,7 @@ internal static class EnabledMods
         try
         {
             if (JsonNode.Parse(IniRead.Text(file)) is JsonObject root
-                && root["VRGD.Motion"] is JsonObject section)
+                && root[Bundle.NorthstarModName] is JsonObject section)
             {
                 // Only the keys are kept; the values under each version are not read.
                 return section.Select(kv => kv.Key).ToList();
@@ -35,7 +35,7 @@ internal static class EnabledMods
     }
 
     /// <summary>
-    /// The file without its VRGD.Motion entries, or null when nothing should be
+    /// The file without its EVROVO.Motion entries, or null when nothing should be
     /// written back: the file cannot be parsed, the section is missing, or no
     /// entry is left to remove.
     ///
@@ -53,7 +53,7 @@ internal static class EnabledMods
         try
         {
             if (JsonNode.Parse(IniRead.Text(now)) is not JsonObject r
-                || r["VRGD.Motion"] is not JsonObject sec)
+                || r[Bundle.NorthstarModName] is not JsonObject sec)
             {
                 return null;
             }
@@ -82,7 +82,7 @@ internal static class EnabledMods
         {
             // With no earlier list every key is new, so the section goes as a whole instead of
             // being left empty.
-            root.Remove("VRGD.Motion");
+            root.Remove(Bundle.NorthstarModName);
         }
         else
         {

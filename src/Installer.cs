@@ -469,7 +469,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
     {
         // The folder right after "packages" is the package: ...\packages\Old.Pkg\mod\x.nut gives
         // Old.Pkg. Outside a packages folder, the file's own folder name is used.
-        var parts = Path.GetFullPath(file).Split('\\');
+        var parts = Path.GetFullPath(file).Split(Path.DirectorySeparatorChar);
         int i = Array.FindIndex(parts, x => x.Equals("packages", StringComparison.OrdinalIgnoreCase));
         if (i < 0 || i + 1 >= parts.Length) return Path.GetFileName(Path.GetDirectoryName(file));
         return parts[i + 1];
@@ -491,8 +491,8 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         {
             // The root gets a trailing backslash before the prefix test, so a sibling such as
             // ...\Titanfall2Old is not taken as lying under ...\Titanfall2.
-            if (root == null || !full.StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) return null;
-            return Path.Combine(label, full[(Path.GetFullPath(root).TrimEnd('\\').Length + 1)..]);
+            if (root == null || !full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
+            return Path.Combine(label, full[(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar).Length + 1)..]);
         }
         // The first matching root wins, so the GameLink plugins folder is tried before the game
         // folder. A path under none of them keeps its full form minus the drive colon:
@@ -501,7 +501,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
             ?? Under(paths.LocalAppData, "LOCALAPPDATA")
             ?? Under(gamePlugins, "GameLink-Gameplugins")
             ?? Under(gameDir, "Titanfall2")
-            ?? full.Replace(":", "").TrimStart('\\');
+            ?? full.Replace(":", "").TrimStart(Path.DirectorySeparatorChar);
     }
     /// <summary>
     /// Set by Apply from that run's facts. BackupRel and PackageFolder read them, and PackageFolder
@@ -979,10 +979,10 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         var root = Paths.Packages(gameDir!);
         if (root == null) return null;
         var full = Path.GetFullPath(file);
-        var rootFull = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+        var rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         if (!full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase)) return null;
         var rest = full[rootFull.Length..];
-        int slash = rest.IndexOf('\\');
+        int slash = rest.IndexOf(Path.DirectorySeparatorChar);
         // A file lying directly in the packages folder belongs to no package, so no folder is
         // cleaned for it.
         return slash > 0 ? Path.Combine(root, rest[..slash]) : null;

@@ -15,7 +15,7 @@ internal static class Locator
         string? steamRaw = (host.RegRead(Hive.CurrentUser, @"Software\Valve\Steam", "SteamPath") as string)
             ?? (host.RegRead(Hive.LocalMachine, @"SOFTWARE\Valve\Steam", "InstallPath", true) as string);
         if (!string.IsNullOrWhiteSpace(steamRaw))
-            try { f.SteamPath = Path.GetFullPath(steamRaw.Replace('/', '\\')); } catch { f.SteamPath = null; }
+            try { f.SteamPath = Path.GetFullPath(steamRaw.Replace('/', Path.DirectorySeparatorChar)); } catch { f.SteamPath = null; }
 
         if (f.SteamPath != null && host.DirExists(f.SteamPath))
         {
@@ -38,7 +38,7 @@ internal static class Locator
                             if (string.IsNullOrWhiteSpace(p)) continue;
                             // An entry whose path cannot be normalised is skipped, so one bad
                             // entry never drops the libraries after it.
-                            try { p = Path.GetFullPath(p.Replace('/', '\\')); } catch { continue; }
+                            try { p = Path.GetFullPath(p.Replace('/', Path.DirectorySeparatorChar)); } catch { continue; }
                             // Duplicates are compared case-insensitively, as Windows paths are;
                             // the Steam root is already first, so a library list naming it again
                             // adds nothing.
@@ -114,7 +114,7 @@ internal static class Locator
         string? expectedManifest = f.OxrmcInstallDir == null ? null : Path.Combine(f.OxrmcInstallDir, manifestName);
         const string layerKey = @"SOFTWARE\Khronos\OpenXR\1\ApiLayers\Implicit";
         foreach (string name in host.RegValueNames(Hive.LocalMachine, layerKey, false))
-            if (expectedManifest != null ? name.Equals(expectedManifest, StringComparison.OrdinalIgnoreCase) : name.EndsWith("\\" + manifestName, StringComparison.OrdinalIgnoreCase))
+            if (expectedManifest != null ? name.Equals(expectedManifest, StringComparison.OrdinalIgnoreCase) : name.EndsWith(Path.DirectorySeparatorChar + manifestName, StringComparison.OrdinalIgnoreCase))
             {
                 object? val = host.RegRead(Hive.LocalMachine, layerKey, name, false);
                 // A DWORD of 0 means enabled; any other number means disabled, and a non-DWORD

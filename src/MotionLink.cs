@@ -25,11 +25,10 @@ internal sealed class MotionLink : IDisposable
 
     /// <summary>Starts the bridge hidden, wiring its standard output to the log so that the
     /// launcher's own log does not go silent for the length of a session.</summary>
-    public static MotionLink Start(IHost host, Log log, string exe, string folder, IDictionary<string, string> env, bool simHub)
+    public static MotionLink Start(IHost host, Log log, string exe, string folder, IDictionary<string, string> env, string args)
     {
         var m = new MotionLink(host, log);
-        m.Child = host.StartHidden(exe, "--no-auto --dirt " + (simHub ? "on" : "off") + " --exit-after-game",
-                                   folder, env, m.OnLine);
+        m.Child = host.StartHidden(exe, args, folder, env, m.OnLine);
         return m;
     }
 
@@ -92,7 +91,7 @@ internal sealed class MotionLink : IDisposable
         if (image == null) return false;
         // The trailing separator is added so a sibling folder whose name starts with the bridge
         // folder's name does not match.
-        try { return Path.GetFullPath(image).StartsWith(Path.GetFullPath(paths.Bridge).TrimEnd('\\') + '\\', StringComparison.OrdinalIgnoreCase); }
+        try { return Path.GetFullPath(image).StartsWith(Path.GetFullPath(paths.Bridge).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase); }
         catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { return false; }
     }
 

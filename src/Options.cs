@@ -36,6 +36,9 @@ internal sealed class Options
     /// <summary>Console commands to apply, one line. Without Play this is an action of its own.</summary>
     public string ConVars;
 
+    /// <summary>The --ports form of MotionPorts.Parse: "default", or srs=N and simhub=N joined by commas.</summary>
+    public string Ports;
+
     /// <summary>
     /// DryRun alone is headless; otherwise only --yes under a --root runs without asking.
     /// </summary>
@@ -82,6 +85,7 @@ internal sealed class Options
                     case "--motion": o.Motion = Next().ToLowerInvariant(); break;
                     case "--select": o.Select = Next().ToLowerInvariant(); break;
                     case "--convars": o.ConVars = Next(); break;
+                    case "--ports": o.Ports = Next(); break;
                     case "--snapshot": o.SnapshotDir = Next(); break;
                     case "--snapshot-screens": o.SnapshotScreens = true; break;
                     // Any unknown word stops the parse, including a value given to a switch that

@@ -77,7 +77,7 @@ namespace Titanfall2VR.Core
         public string TargetFor(string rel, string gamePluginsDir, string gameDir)
         {
             // For example, "bridge/lib/a.dll" with prefix "bridge/" gives "lib\a.dll".
-            string Sub(string prefix) => rel.Substring(prefix.Length).Replace('/', '\\');
+            string Sub(string prefix) => rel.Substring(prefix.Length).Replace('/', Path.DirectorySeparatorChar);
 
             // This must come before the "oxrmc/" prefix rule, or the own-tracker form would be
             // mapped into OxrmcDir.

@@ -105,7 +105,7 @@ namespace Titanfall2VR.Core
             p.Version = Version.Parse(bundle["version"].GetValue<string>());
             foreach (var (rel, sha, size) in ParseLock(System.Text.Encoding.ASCII.GetString(host.ReadAllBytes(System.IO.Path.Combine(dir, "payload.lock")))))
             {
-                var full = System.IO.Path.Combine(dir, "payload", rel.Replace('/', '\\'));
+                var full = System.IO.Path.Combine(dir, "payload", rel.Replace('/', System.IO.Path.DirectorySeparatorChar));
                 // The file is not read here. A missing file only shows up when Load runs.
                 p.files.Add(new PayloadFile { Rel = rel, Sha256 = sha, Size = size, Load = () => host.ReadAllBytes(full) });
             }

@@ -16,6 +16,8 @@ namespace Titanfall2VR.Core
         private readonly Payload payload;
         private readonly Log log;
         private readonly Options opt;
+        // The motion ports in use for this Play (the install record's, or the standard ones).
+        private MotionPorts ports = MotionPorts.Standard;
 
         public const int GameLinkWaitS = 60, GameWaitS = 300, PollMs = 2000;
         public const int OldCopyWaitS = 60, CloseWaitS = 5, EndWaitS = 2, LinkEndWaitS = 6;
@@ -280,6 +282,7 @@ namespace Titanfall2VR.Core
         public RunResult Play(State st, IUi ui)
         {
             var f = Locator.Gather(host, paths);
+            ports = MotionPorts.InUse(st);
             var motion = MotionChoice.Selected(f, st);
             var isLink = motion == Motion.GameLink;
             var isExternal = motion == Motion.Srs || motion == Motion.SimHub;
@@ -344,8 +347,8 @@ namespace Titanfall2VR.Core
                 {
                     // SimHub's port is only reported here and never changed. When the port is
                     // unknown, nothing is said.
-                    if (f.SimHubDirtPort is { } port and not 20779)
-                    { ui?.Tell(Installer.SimHubPortText(f.SimHubDirtPort)); log.Write($"SimHub's DiRT Rally UDP port is {port}, not 20779; said (SimHub's settings are never changed)"); }
+                    if (f.SimHubDirtPort is { } port && port != ports.LinkSimHub)
+                    { ui?.Tell(Installer.SimHubPortText(f.SimHubDirtPort, ports.LinkSimHub)); log.Write($"SimHub's DiRT Rally UDP port is {port}, not {ports.LinkSimHub}; said (SimHub's settings are never changed)"); }
                     ui?.Status(f.SimHubRunning ? "SimHub is running: choose DiRT Rally in it; it reads the game from the motion link." : "SimHub is not running. Start it yourself and choose DiRT Rally; this program never starts it.");
                 }
             }
@@ -466,8 +469,9 @@ namespace Titanfall2VR.Core
             try
             {
                 if (!host.FileExists(paths.BridgeExe)) throw new FileNotFoundException("its program file is missing; press Repair");
-                var link = MotionLink.Start(host, log, paths.BridgeExe, paths.Bridge, env, motion == Motion.SimHub);
-                log.Write($"started the motion link for {MotionChoice.Name(motion)} (pid {link.Child.Pid}), out of sight: {(motion == Motion.SimHub ? "--no-auto --dirt on --exit-after-game" : "--no-auto --dirt off --exit-after-game")}" + (env != null ? "; on the newer .NET (no .NET 8)" : ""));
+                var args = MotionPorts.BridgeArgs(ports, motion == Motion.SimHub);
+                var link = MotionLink.Start(host, log, paths.BridgeExe, paths.Bridge, env, args);
+                log.Write($"started the motion link for {MotionChoice.Name(motion)} (pid {link.Child.Pid}), out of sight: {args}" + (env != null ? "; on the newer .NET (no .NET 8)" : ""));
                 ui?.Status(LinkStartedMessage(motion));
                 return link;
             }
@@ -579,10 +583,10 @@ namespace Titanfall2VR.Core
         private bool SrsLightOn(MotionLink link)
         {
             // Packets flowing means the link is sending, and a Sim Racing Studio process listening
-            // on UDP 33001 means the data is being received.
+            // on the Sim Racing Studio port in use means the data is being received.
             if (link == null || !link.PacketsFlowing(host.Now)) return false;
             var senders = new HashSet<int>(host.Processes("simracingstudio").Select(p => p.Pid));
-            return senders.Count > 0 && host.UdpListenerPids(33001).Any(senders.Contains);
+            return senders.Count > 0 && host.UdpListenerPids(ports.SimRacingStudio).Any(senders.Contains);
         }
     }
 }

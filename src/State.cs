@@ -45,6 +45,10 @@ internal sealed class State
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? ConVars { get; set; }
 
+    /// <summary>The motion ports chosen on the Ports page; left out when null (the standard ports).</summary>
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public MotionPorts? Ports { get; set; }
+
     /// <summary>The shape our configuration line was written for.</summary>
     public string OxrmcForm { get; set; }
 

@@ -67,3 +67,47 @@ internal sealed class SavedCopyMissingException : IOException
     /// </summary>
     public SavedCopyMissingException(string from) : base($"its saved copy {from} is missing") { }
 }
+
+/// <summary>Putting files back exactly as they were: their bytes and the marks that matter.</summary>
+internal static class Undo
+{
+    private const FileAttributes Marks = FileAttributes.ReadOnly | FileAttributes.Hidden | FileAttributes.System;
+
+    /// <summary>The read-only, hidden and system marks of a file that must be put back, null when none.</summary>
+    public static int? MarksToKeep(Titanfall2VR.Host.IHost host, string path)
+    {
+        int marks = host.GetAttributes(path) & (int)Marks;
+        return marks == 0 ? null : marks;
+    }
+
+    /// <summary>The saved copy back whole: written beside the target, moved over it, then its marks.</summary>
+    public static void PutWhole(Titanfall2VR.Host.IHost host, string from, string target, int? attributes)
+    {
+        if (!host.FileExists(from)) throw new SavedCopyMissingException(from);
+        string tmp = Beside(target);
+        host.CopyFile(from, tmp, true);
+        if (host.FileExists(target)) host.MakeWritable(target);
+        host.MoveFile(tmp, target);
+        if (attributes is int a) host.SetAttributes(target, (host.GetAttributes(target) & ~(int)Marks) | a);
+    }
+
+    /// <summary>Settles what an interrupted <see cref="PutWhole"/> left beside the path: a copy
+    /// that may be cut short, so it goes.</summary>
+    public static void Tidy(Titanfall2VR.Host.IHost host, string path)
+    {
+        string tmp = Beside(path);
+        if (!host.FileExists(tmp)) return;
+        host.MakeWritable(tmp);
+        host.DeleteFile(tmp);
+    }
+
+    /// <summary>Removes the folder and its subfolders when no file is left in them, and nothing else.</summary>
+    public static void CleanEmpty(Titanfall2VR.Host.IHost host, string folder)
+    {
+        if (!host.DirExists(folder)) return;
+        foreach (string d in host.ListDirs(folder, "*").ToList()) CleanEmpty(host, d);
+        host.DeleteDirIfEmpty(folder);
+    }
+
+    private static string Beside(string path) => path + ".evrovo-put";
+}

@@ -634,15 +634,15 @@ internal sealed class Uninstaller
             {
                 // The root gets a single trailing backslash, so a sibling whose name starts with
                 // the root's name does not count as inside it.
-                if (root == null || !full.StartsWith(System.IO.Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) return null;
-                return System.IO.Path.Combine(label, full.Substring(System.IO.Path.GetFullPath(root).TrimEnd('\\').Length + 1));
+                if (root == null || !full.StartsWith(System.IO.Path.GetFullPath(root).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
+                return System.IO.Path.Combine(label, full.Substring(System.IO.Path.GetFullPath(root).TrimEnd(System.IO.Path.DirectorySeparatorChar).Length + 1));
             }
             // Example: C:\Games\x.dll, under none of the roots, becomes C\Games\x.dll; the drive
             // colon is dropped because it cannot appear in a path inside the backup folder.
             return Under(paths.AppData, "APPDATA")
                    ?? Under(paths.LocalAppData, "LOCALAPPDATA")
                    ?? Under(gamePlugins, "GameLink-Gameplugins")
-                   ?? full.Replace(":", "").TrimStart('\\');
+                   ?? full.Replace(":", "").TrimStart(System.IO.Path.DirectorySeparatorChar);
         }
 
         private void WriteManifest()

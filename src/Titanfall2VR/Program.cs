@@ -33,7 +33,7 @@ static class Program
         {
             // A Root selects the sandbox host; without one, the real machine is used. A
             // GuardViolation from construction exits with 90, any other failure with 91.
-            host = options.Root == null ? new RealHost() : new SandboxHost(options.Root, options.NetDir);
+            host = options.Root == null ? new RealHost() : new SandboxHost(options.Root, options.NetDir) { PayloadDir = options.PayloadDir };
         }
         catch (GuardViolation g)
         {
@@ -62,7 +62,7 @@ static class Program
             {
                 var app = new App(host, options);
                 // Without Yes, the headless UI gets no blanket approval for prompts.
-                var ui = new HeadlessUi(Print, assumeYes: options.Yes);
+                var ui = new HeadlessUi(Print, yes: options.Yes);
                 return app.RunHeadless(ui, Print);
             }
 
