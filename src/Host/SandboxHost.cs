@@ -36,7 +36,8 @@ internal sealed class SandboxHost : IHost
 
     public bool IsSandbox => true;
     public string? Root => root;
-    public string? SelfExePath { get; } = Assembly.GetEntryAssembly()?.Location is { Length: > 0 } l ? l : null;
+    /// <summary>The program's own file: the assembly that holds this code (also when a test drives the window).</summary>
+    public string? SelfExePath { get; } = typeof(SandboxHost).Assembly.Location;
     public byte[] SelfExeBytes() => File.ReadAllBytes(SelfExePath!);
 
     public DateTime Now => DateTime.Now;

@@ -1,0 +1,46 @@
+using Titanfall2VR.Ui;
+
+namespace Titanfall2VR.Tests;
+
+/// <summary>The main window over a sandbox App, driven as a person would (under Xvfb).</summary>
+public class WindowTests
+{
+    [Fact]
+    public void The_window_installs_only_once_both_licence_boxes_are_ticked()
+    {
+        using var pc = new Pc("--gamelink");
+        Exception? failed = null;
+        var ui = new Thread(() =>
+        {
+            try
+            {
+                var options = Options.Parse(["--root", pc.Root, "--net-dir", pc.Net], out _);
+                using var form = new MainForm(new App(new SandboxHost(pc.Root, pc.Net), options), freshStart: false);
+                form.Show();
+                Application.DoEvents();
+                Assert.Equal("check", form.PageName);
+                Assert.Equal(2, form.LicenseTicks.Length);
+
+                form.LicenseTicks[0].Checked = true;
+                form.MainButton!.PerformClick();
+                Application.DoEvents();
+                Assert.Null(form.Work);
+                Assert.False(File.Exists(pc.Install("state.json")));
+
+                form.LicenseTicks[1].Checked = true;
+                form.MainButton.PerformClick();
+                while (!form.Work!.IsCompleted) { Application.DoEvents(); Thread.Sleep(20); }
+                Assert.True(form.ExitCode == 0, form.StatusText);
+                Assert.Equal("play", form.PageName);
+                Assert.True(File.Exists(pc.Game("TF2VR/packages/EVROVO-Motion-0.3.1/mod.json")));
+                Assert.NotNull(pc.State["License"]);
+                form.Close();
+            }
+            catch (Exception e) { failed = e; }
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        ui.Join();
+        if (failed != null) throw new Exception("The window test failed", failed);
+    }
+}
