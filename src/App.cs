@@ -113,6 +113,10 @@ internal sealed class App
         "A file this program needs to read is in use or could not be read (" + e.Message.TrimEnd('.') +
         "). Close the game, GameLink and any program that has that file open, then run this again. Nothing was changed.";
 
+    /// <summary>Why a newer install is refused, in the headless run and the window alike.</summary>
+    public static string NewerMessage(State st) =>
+        "A newer version (v" + st.BundleVersion + ") is already installed. This file is older; it was not used.";
+
     /// <summary>The job this run is for, given what is installed.</summary>
     public Job Decide(State? st)
     {
@@ -293,7 +297,7 @@ internal sealed class App
         if (job == Job.RefuseNewer)
         {
             // RefuseNewer only comes from a non-null state, hence st!.
-            print("MESSAGE: A newer version (v" + st!.BundleVersion + ") is already installed. This file is older; it was not used.");
+            print("MESSAGE: " + NewerMessage(st!));
             return Codes.RefuseNewer;
         }
         Facts f;

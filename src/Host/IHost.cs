@@ -101,6 +101,22 @@ internal interface IChild : IDisposable
     bool CloseMainWindow();
 }
 
+/// <summary>What a started program inherits, in both hosts.</summary>
+internal static class ChildEnvironment
+{
+    /// <summary>Removes the inherited variables that scrub names (a trailing * is a prefix, any
+    /// case), then sets the overrides.</summary>
+    public static void Prepare(System.Diagnostics.ProcessStartInfo psi, IDictionary<string, string>? env, string[] scrub)
+    {
+        foreach (string key in psi.Environment.Keys.ToList())
+            if (scrub.Any(pat => pat.EndsWith("*")
+                    ? key.StartsWith(pat.TrimEnd('*'), StringComparison.OrdinalIgnoreCase)
+                    : key.Equals(pat, StringComparison.OrdinalIgnoreCase)))
+                psi.Environment.Remove(key);
+        if (env != null) foreach (var kv in env) psi.Environment[kv.Key] = kv.Value;
+    }
+}
+
 /// <summary>A sandbox run tried to reach outside its root.</summary>
 internal sealed class GuardViolation(string message) : Exception(message);
 

@@ -265,12 +265,7 @@ internal sealed class RealHost : IHost
     private static ProcessStartInfo StartInfo(string exe, string args, string folder, IDictionary<string, string>? env, string[] scrub, bool hidden)
     {
         var si = new ProcessStartInfo(exe, args) { UseShellExecute = false, WorkingDirectory = folder, CreateNoWindow = hidden };
-        foreach (string name in si.EnvironmentVariables.Keys.Cast<string>().ToList())
-            if (scrub.Any(s => s.EndsWith("*") ? name.StartsWith(s.TrimEnd('*'), StringComparison.OrdinalIgnoreCase)
-                                               : name.Equals(s, StringComparison.OrdinalIgnoreCase)))
-                si.EnvironmentVariables.Remove(name);
-        if (env != null)
-            foreach (var kv in env) si.EnvironmentVariables[kv.Key] = kv.Value;
+        ChildEnvironment.Prepare(si, env, scrub);
         return si;
     }
 

@@ -308,12 +308,7 @@ internal sealed class SandboxHost : IHost
             UseShellExecute = false, WorkingDirectory = folder, CreateNoWindow = hidden,
             RedirectStandardOutput = onLine != null,
         };
-        foreach (string key in psi.Environment.Keys.ToList())
-            if (scrub.Any(pat => pat.EndsWith("*")
-                    ? key.StartsWith(pat.TrimEnd('*'), StringComparison.OrdinalIgnoreCase)
-                    : key.Equals(pat, StringComparison.OrdinalIgnoreCase)))
-                psi.Environment.Remove(key);
-        if (env != null) foreach (var kv in env) psi.Environment[kv.Key] = kv.Value;
+        ChildEnvironment.Prepare(psi, env, scrub);
         psi.Environment["EVROVO_SANDBOX_ROOT"] = root;
 
         var process = new Process { StartInfo = psi, EnableRaisingEvents = true };

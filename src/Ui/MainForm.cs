@@ -104,7 +104,7 @@ internal sealed class MainForm : Form, IUi
         switch (job)
         {
             case Job.RefuseNewer:
-                Refuse("A newer version (v" + state!.BundleVersion + ") is already installed. This file is older; it was not used.", Codes.RefuseNewer);
+                Refuse(App.NewerMessage(state!), Codes.RefuseNewer);
                 break;
             case Job.Uninstall: ShowUninstall(); break;
             case Job.Install or Job.Update or Job.Repair: ShowCheck(job); break;
