@@ -58,14 +58,13 @@ internal sealed class TxJournal
     /// <summary>The run is final: its record goes.</summary>
     public void Commit() => host.DeleteFile(FilePath);
 
-    /// <summary>Undoes the steps newest first, going on past a step that fails. The record is
-    /// removed only when nothing failed.</summary>
+    /// <summary>Undoes the steps newest first, the folders once the files in them are undone, going
+    /// on past a step that fails. The record is removed only when nothing failed.</summary>
     public UndoOutcome Rollback(Paths paths)
     {
         var outcome = new UndoOutcome();
-        for (int i = Steps.Count - 1; i >= 0; i--)
+        foreach (var s in Enumerable.Reverse(Steps).OrderBy(s => s.Kind == "remove-empty-dir"))
         {
-            var s = Steps[i];
             try
             {
                 UndoOne(s);

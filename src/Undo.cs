@@ -109,5 +109,5 @@ internal static class Undo
         host.DeleteDirIfEmpty(folder);
     }
 
-    private static string Beside(string path) => path + ".evrovo-put";
+    private static string Beside(string path) => path + ".evrovo-tmp";
 }

@@ -26,7 +26,7 @@ internal interface IHost
     Stream OpenRead(string path);
     Stream CreateFile(string path);
     void CopyFile(string from, string to, bool overwrite);
-    /// <summary>Moves a file, replacing the target when there is one.</summary>
+    /// <summary>Moves a file, replacing the target in one step when there is one.</summary>
     void MoveFile(string from, string to);
     void DeleteFile(string path);
     /// <summary>Clears the read-only mark.</summary>

@@ -71,8 +71,8 @@ internal sealed class RealHost : IHost
     public void MoveFile(string from, string to)
     {
         MakeParent(to);
-        if (File.Exists(to)) File.Delete(to);
-        File.Move(from, to);
+        if (File.Exists(to)) File.Replace(from, to, null);
+        else File.Move(from, to);
     }
 
     public void DeleteFile(string path) => File.Delete(path);

@@ -139,8 +139,8 @@ internal sealed class SandboxHost : IHost
     public void MoveFile(string from, string to)
     {
         string src = Change(from, nameof(MoveFile)), dest = WithParent(Change(to, nameof(MoveFile)));
-        if (File.Exists(dest)) File.Delete(dest);
-        File.Move(src, dest);
+        if (File.Exists(dest)) File.Replace(src, dest, null);
+        else File.Move(src, dest);
     }
 
     public void DeleteFile(string path) => File.Delete(Change(path, nameof(DeleteFile)));

@@ -118,13 +118,16 @@ public class JobTests
         host.CopyFile(tuning, saved, true);
         tx.Add(new UndoStep { Kind = "restore-file", Target = tuning, From = saved, Sha256 = Text("mine") });
         File.WriteAllText(tuning, "the package's");
+        // A new file's step, then its new folder's, as Installer.PutFile writes them; the write was cut.
         tx.Add(new UndoStep { Kind = "delete-file", Target = added });
+        tx.Add(new UndoStep { Kind = "remove-empty-dir", Target = Path.GetDirectoryName(added) });
+        host.WriteAllBytes(added + ".evrovo-tmp", [1, 2, 3]);
         host.WriteAllBytes(added, [1, 2, 3]);
 
         Assert.Equal(0, pc.Run("--recover"));
         Assert.Contains("MESSAGE: An earlier update was stopped before it finished. Everything it had changed was put back.", pc.Out);
         Assert.Equal("mine", File.ReadAllText(tuning));
-        Assert.False(File.Exists(added));
+        Assert.False(Directory.Exists(Path.GetDirectoryName(added)));
         Assert.False(TxJournal.Exists(host, paths));
     }
 
