@@ -244,7 +244,13 @@ internal sealed class MainForm : Form, IUi
         foreach (Motion m in MotionChoice.Programs)
         {
             var rb = new RadioButton { Text = MotionChoice.Name(m), AutoSize = true, Checked = m == chosen, Enabled = MotionChoice.Installed(facts!, m) };
-            rb.CheckedChanged += (_, _) => { if (rb.Checked) { mode = "select"; Finish(app.Select(state!, facts!, m)); } };
+            rb.CheckedChanged += (_, _) =>
+            {
+                if (!rb.Checked) return;
+                mode = "select";
+                Finish(app.Select(state!, facts!, m));
+                lightNames[0].Text = Player.LightName(MotionChoice.Selected(facts!, state)) ?? "Motion program";
+            };
             programs.Controls.Add(rb);
         }
         page.Controls.Add(programs);
@@ -500,6 +506,8 @@ internal sealed class MainForm : Form, IUi
         var l = new Label { Text = text, AutoSize = true, UseMnemonic = false, MaximumSize = new Size(wrap, 0), Margin = new Padding(0, 3, 0, 3) };
         if (colour is { } c) l.ForeColor = c;
         if (size > 0 || bold) l.Font = new Font(Font.FontFamily, size > 0 ? size : Font.Size, FontStyle.Bold);
+        // The wrapped height, so a page laid out by its labels' sizes holds all of their lines.
+        l.MinimumSize = new Size(0, l.GetPreferredSize(new Size(wrap, 0)).Height);
         return l;
     }
 

@@ -6,9 +6,9 @@ namespace Titanfall2VR.Tests;
 public class WindowTests
 {
     [Fact]
-    public void The_window_installs_only_once_both_licence_boxes_are_ticked()
+    public void The_window_installs_only_once_both_licence_boxes_are_ticked_then_names_the_chosen_programs_light()
     {
-        using var pc = new Pc("--gamelink");
+        using var pc = new Pc("--gamelink", "--srs");
         Exception? failed = null;
         var ui = new Thread(() =>
         {
@@ -34,6 +34,10 @@ public class WindowTests
                 Assert.Equal("play", form.PageName);
                 Assert.True(File.Exists(pc.Game("TF2VR/packages/EVROVO-Motion-0.3.1/mod.json")));
                 Assert.NotNull(pc.State["License"]);
+
+                Controls(form).OfType<RadioButton>().Single(r => r.Text == Bundle.SrsName).Checked = true;
+                Assert.Equal("srs", (string?)pc.State["MotionProgram"]);
+                Assert.Contains(Controls(form), c => c is Label && c.Text == Player.LightName(Motion.Srs));
                 form.Close();
             }
             catch (Exception e) { failed = e; }
@@ -43,4 +47,6 @@ public class WindowTests
         ui.Join();
         if (failed != null) throw new Exception("The window test failed", failed);
     }
+
+    private static IEnumerable<Control> Controls(Control c) => c.Controls.Cast<Control>().SelectMany(x => Controls(x).Prepend(x));
 }
