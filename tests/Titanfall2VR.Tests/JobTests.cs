@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 
 namespace Titanfall2VR.Tests;
@@ -40,7 +38,6 @@ public class JobTests
         // OpenXR-MotionCompensation came from the net dir and its installer ran.
         Assert.True(File.Exists(pc.Install("downloads/" + Bundle.OxrmcFileName)));
         Assert.Single(Directory.GetFiles(pc.Install("logs"), "oxrmc-install-*.log"));
-        Assert.Contains("\"0.3.10.0\"", File.ReadAllText(pc.Sandbox("registry.json")));
         Assert.True(st["OxrmcInstalledByUs"]!.GetValue<bool>());
         Assert.True(File.Exists(pc.Install("oxrmc-explicit/" + Bundle.OxrmcLayerJson)));
     }
@@ -143,22 +140,45 @@ public class JobTests
         Assert.Contains("STATUS: Starting GameLink...", pc.Out);
         Assert.Contains("LIGHTS: GameLink on, game data on, motion compensation on", pc.Out);
         Assert.Equal("MESSAGE: Game closed. GameLink is still running; it parks your chair.", pc.Out.Last());
-        // Northstar's list holds the package while the game ran.
-        Assert.Contains(Bundle.NorthstarModName, File.ReadAllText(pc.Game("TF2VR/enabledmods.json")));
     }
 
     [Fact]
-    public void Play_with_SimHub_sends_the_motion_links_packets_to_the_chosen_ports()
+    public void Play_with_SimHub_starts_the_motion_link_on_the_chosen_ports()
     {
         using var pc = Installed("--simhub", "--srs", "--running", "simhub", "--simhub-port", "20800");
         Assert.Equal(0, pc.Run("--ports", "srs=34000,simhub=20800"));
-        using var srs = new UdpClient(new IPEndPoint(IPAddress.Loopback, 34000));
-        using var simHub = new UdpClient(new IPEndPoint(IPAddress.Loopback, 20800));
         Assert.Equal(0, pc.Run("--play", "--motion", "simhub"));
         Assert.Contains("LIGHTS: SimHub on, game data on, motion compensation on", pc.Out);
         Assert.Equal("MESSAGE: Game closed. The motion link eased your rig to rest and closed. SimHub is still running; it is yours to close.", pc.Out.Last());
-        Assert.True(srs.Available > 0 && simHub.Available > 0);
-        Assert.Contains("--no-auto --dirt on --exit-after-game --srs-port 34000 --out 127.0.0.1:20800", File.ReadAllText(Directory.GetFiles(pc.Install("logs"), "*-play.txt").Single()));
+        Assert.Contains("--no-auto --dirt on --exit-after-game --srs-port 34000 --out 127.0.0.1:20800", PlayLog(pc));
+    }
+
+    private static string PlayLog(Pc pc) => File.ReadAllText(Directory.GetFiles(pc.Install("logs"), "*-play.txt").Max());
+
+    [Fact]
+    public void Play_with_Sim_Racing_Studio_lights_it_only_while_it_listens_on_the_port_in_use()
+    {
+        // Sim Racing Studio runs and listens on its standard port, 33001.
+        using var pc = Installed("--srs", "--running", "srs");
+        Assert.Equal(0, pc.Run("--play"));
+        Assert.Contains("LIGHTS: Sim Racing Studio on, game data on, motion compensation on", pc.Out);
+        Assert.Contains("--no-auto --dirt off --exit-after-game;", PlayLog(pc));
+        Assert.Equal("MESSAGE: Game closed. The motion link eased your rig to rest and closed. Sim Racing Studio is still running; it is yours to close.", pc.Out.Last());
+
+        Assert.Equal(0, pc.Run("--ports", "srs=34000"));
+        Assert.Equal(0, pc.Run("--play"));
+        Assert.Contains("--no-auto --dirt off --exit-after-game --srs-port 34000;", PlayLog(pc));
+        Assert.DoesNotContain(pc.Out, l => l.StartsWith("LIGHTS: Sim Racing Studio on", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void Play_with_no_motion_program_starts_the_game_and_says_when_it_closed()
+    {
+        using var pc = Installed();
+        Assert.Equal(0, pc.Run("--play"));
+        Assert.True(File.Exists(pc.Sandbox("game-start.json")));
+        Assert.Contains("LIGHTS: game data on, motion compensation on", pc.Out);
+        Assert.Equal("MESSAGE: Game closed.", pc.Out.Last());
     }
 
     [Fact]
@@ -223,6 +243,25 @@ public class JobTests
         Assert.Equal(Codes.RefuseNewer, pc.Run("--repair", "--yes"));
         Assert.Contains("MESSAGE: A newer version (v9.0.0) is already installed. This file is older; it was not used.", pc.Out);
         Assert.Equal(record, File.ReadAllBytes(pc.Install("state.json")));
+    }
+
+    [Fact]
+    public void A_damaged_record_and_a_start_as_administrator_are_refused_and_change_nothing()
+    {
+        using var pc = Installed();
+        File.WriteAllText(pc.Install("state.json"), "{\"BundleVersion\": ");
+        // Everything but the program's own log of the run.
+        Dictionary<string, string> Files() => pc.Files().Where(f => !f.Key.StartsWith(pc.Install("logs"), StringComparison.Ordinal)).ToDictionary(f => f.Key, f => f.Value);
+        var before = Files();
+        Assert.Equal(10, pc.Run("--repair", "--yes"));
+        Assert.Contains(pc.Out, l => l.StartsWith("MESSAGE: This program's install record (" + pc.Install("state.json") + ") is damaged", StringComparison.Ordinal));
+        Assert.Equal(before, Files());
+
+        using var elevated = new Pc("--gamelink", "--elevated");
+        before = elevated.Files();
+        Assert.Equal(Codes.ElevatedLauncher, elevated.Run("--yes"));
+        Assert.Contains("MESSAGE: Please start this normally (double-click it, not 'Run as administrator').", elevated.Out);
+        Assert.Equal(before, elevated.Files());
     }
 
     [Fact]

@@ -48,5 +48,17 @@ public class WindowTests
         if (failed != null) throw new Exception("The window test failed", failed);
     }
 
+    [Fact]
+    public void Snapshots_write_the_pages_and_install_nothing()
+    {
+        using var pc = new Pc("--gamelink");
+        string shots = Path.Combine(pc.Root, "shots");
+        Assert.Equal(0, pc.Run("--snapshot", shots, "--snapshot-screens"));
+        Assert.Equal(new[] { "01-check.png", "02-licence.png", "03-play.png", "04-ports.png", "05-uninstall.png" },
+            Directory.GetFiles(shots).Select(Path.GetFileName).OrderBy(n => n));
+        Assert.All(Directory.GetFiles(shots), f => Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(f).Take(4)));
+        Assert.False(Directory.Exists(pc.Install()));
+    }
+
     private static IEnumerable<Control> Controls(Control c) => c.Controls.Cast<Control>().SelectMany(x => Controls(x).Prepend(x));
 }
