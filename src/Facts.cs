@@ -66,7 +66,7 @@ internal static class MotionChoice
     /// <summary>The Motion of an id in any case; anything else ("auto" included) is null.</summary>
     public static Motion? Parse(string? id)
     {
-        foreach (Motion m in new[] { Motion.GameLink, Motion.SimHub, Motion.Srs, Motion.None })
+        foreach (Motion m in Programs.Append(Motion.None))
             if (string.Equals(id?.Trim(), Id(m), StringComparison.OrdinalIgnoreCase)) return m;
         return null;
     }
