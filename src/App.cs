@@ -47,8 +47,11 @@ internal sealed class App
     public RunResult Recover(IUi ui)
     {
         // Gathered before the record is read, because the busy check below needs the game and
-        // motion folders found here.
-        Facts facts = Locator.Gather(Host, Paths);
+        // motion folders found here. A file in use ends the recovery, as it ends the other runs,
+        // before anything is undone.
+        Facts facts;
+        try { facts = Locator.Gather(Host, Paths); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return new RunResult(Codes.Blocked, FileInUse(e)); }
         TxJournal tx;
         try
         {

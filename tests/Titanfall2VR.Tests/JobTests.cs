@@ -121,6 +121,13 @@ public class JobTests
         host.WriteAllBytes(added + ".evrovo-tmp", [1, 2, 3]);
         host.WriteAllBytes(added, [1, 2, 3]);
 
+        // A game file in use while the PC is checked: said, blocked, nothing undone yet.
+        var said = new List<string>();
+        using (File.Open(Path.Combine(pc.Root, "Steam", "steamapps", "appmanifest_1237970.acf"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Equal(Codes.Blocked, new App(host, Options.Parse(["--root", pc.Root, "--recover"], out _)!).RunHeadless(new HeadlessUi(said.Add, false), said.Add));
+        Assert.Contains(said, l => l.StartsWith("MESSAGE: A file this program needs to read is in use", StringComparison.Ordinal));
+        Assert.True(TxJournal.Exists(host, paths));
+
         Assert.Equal(0, pc.Run("--recover"));
         Assert.Contains("MESSAGE: An earlier update was stopped before it finished. Everything it had changed was put back.", pc.Out);
         Assert.Equal("mine", File.ReadAllText(tuning));
