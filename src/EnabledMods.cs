@@ -109,9 +109,9 @@ internal static class EnabledMods
             }
         }
 
-        var text = root.ToJsonString(new JsonSerializerOptions { WriteIndented = true });
-        // ToJsonString writes LF only; the current file decides whether the output switches to
-        // CRLF.
+        var text = root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }).Replace("\r\n", "\n");
+        // ToJsonString writes the platform's newline, made LF here; the current file decides
+        // whether the output switches to CRLF.
         if (IniRead.Text(now).Contains("\r\n"))
         {
             text = text.Replace("\n", "\r\n");
