@@ -65,9 +65,9 @@ internal sealed class State
     public List<string> Shortcuts { get; set; } = new();
     /// <summary>
     /// Shortcut paths are looked up ignoring case, matching how Windows treats file names.
-    /// Deserializing replaces this dictionary, so the comparer after a load is the serializer's
-    /// default.
+    /// Deserializing fills this dictionary rather than replacing it, so a load keeps the comparer.
     /// </summary>
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string,string> ShortcutOriginals { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public List<string> CreatedDirs { get; set; } = new();
     public List<string> Backups { get; set; } = new();
