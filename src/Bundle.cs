@@ -48,12 +48,9 @@ internal static class Bundle
 
     public const string GameAppId = "1237970";
     public const string GameName = "Titanfall 2";
-    /// <summary>
-    /// Process names are without ".exe". GameLauncherExe is this name plus ".exe", so change them
-    /// together.
-    /// </summary>
+    /// <summary>Process names are without ".exe".</summary>
     public const string GameProcess = "Titanfall2VRLauncher";   // the shipped VR launcher's process
-    public const string GameLauncherExe = "Titanfall2VRLauncher.exe";
+    public const string GameLauncherExe = GameProcess + ".exe";
     public const string FlatGameProcess = "Titanfall2";         // the game itself, if the launcher runs it
     public const string CrashMonitorProcess = "crash_monitor"; // the watchdog the VR mod starts
 
@@ -102,10 +99,7 @@ internal static class Bundle
 
     // SimHub
     public const string SimHubProcess = "SimHubWPF";             // the GUI app's process
-    /// <summary>
-    /// SimHubProcess plus ".exe". Keep the two in step.
-    /// </summary>
-    public const string SimHubExe = "SimHubWPF.exe";
+    public const string SimHubExe = SimHubProcess + ".exe";
     public const string SimHubUserKey = "SOFTWARE\\SimHub";       // HKCU: holds the install path
     public const string SimHubUninstallKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{019253FE-5A17-42BE-A6B8-D71A729FA5DE}_is1";
     public const int SimHubDirtPort = 20779;                      // UDP port for DiRT telemetry
@@ -115,11 +109,10 @@ internal static class Bundle
     // YawVR motion compensation (OpenXR-MotionCompensation)
     public const string OxrmcVersion = "0.3.10.0";
     /// <summary>
-    /// OxrmcFileName is the last part of this address, and both carry OxrmcVersion. Change them
-    /// together with the pinned hash and size.
+    /// Both carry OxrmcVersion. Change them together with the pinned hash and size.
     /// </summary>
-    public const string OxrmcUrl = "https://github.com/BuzzteeBear/OpenXR-MotionCompensation/releases/download/v0.3.10.0-beta/Install_OpenXR-MotionCompensation_0.3.10.0.exe";
-    public const string OxrmcFileName = "Install_OpenXR-MotionCompensation_0.3.10.0.exe";
+    public const string OxrmcUrl = "https://github.com/BuzzteeBear/OpenXR-MotionCompensation/releases/download/v" + OxrmcVersion + "-beta/" + OxrmcFileName;
+    public const string OxrmcFileName = "Install_OpenXR-MotionCompensation_" + OxrmcVersion + ".exe";
     /// <summary>
     /// Private, and read only through OxrmcHash and OxrmcInstallerSize, so a test pin can replace
     /// them.
@@ -129,33 +122,20 @@ internal static class Bundle
     public const string OxrmcUninstallKey =
         "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\{A6E4E3AB-454E-4B79-BDCD-A11B4E1AAF4D}_is1";
     public const string OxrmcLayerName = "XR_APILAYER_NOVENDOR_motion_compensation";
-    /// <summary>
-    /// OxrmcLayerName with ".json" added. OxrmcDisableEnv is the same name with "DISABLE_" in
-    /// front. Keep the three in step.
-    /// </summary>
-    public const string OxrmcLayerJson = "XR_APILAYER_NOVENDOR_motion_compensation.json";
-    public const string OxrmcDisableEnv = "DISABLE_XR_APILAYER_NOVENDOR_motion_compensation";
+    public const string OxrmcLayerJson = OxrmcLayerName + ".json";
+    public const string OxrmcDisableEnv = "DISABLE_" + OxrmcLayerName;
     // OpenXR API-layer discovery (HKLM Khronos registry).
     public const string OpenXrKey = "SOFTWARE\\Khronos\\OpenXR\\1";
-    /// <summary>
-    /// OpenXrKey plus "\ApiLayers\Implicit".
-    /// </summary>
-    public const string ImplicitLayersKey = "SOFTWARE\\Khronos\\OpenXR\\1\\ApiLayers\\Implicit";
+    public const string ImplicitLayersKey = OpenXrKey + "\\ApiLayers\\Implicit";
     public const string OxrmcGameIniName = "Titanfall2VR.ini";            // the ready-made game configuration
     public const string OxrmcGameIniRel = "oxrmc/Titanfall2VR.ini";       // what the bundle ships beside its middleware
     public const string OxrmcOwnTrackerRel = "oxrmc/own-tracker/Titanfall2VR.ini";
-    /// <summary>
-    /// Its file name is OxrmcLayerJson.
-    /// </summary>
-    public const string OxrmcExplicitRel = "oxrmc-explicit/XR_APILAYER_NOVENDOR_motion_compensation.json"; // the layer record read by launched games through XR_API_LAYER_PATH
+    public const string OxrmcExplicitRel = "oxrmc-explicit/" + OxrmcLayerJson; // the layer record read by launched games through XR_API_LAYER_PATH
 
     // Sim Racing Studio
     public const string SrsName = "Sim Racing Studio";
     public const string SrsProcess = "simracingstudio";
-    /// <summary>
-    /// SrsProcess plus ".exe".
-    /// </summary>
-    public const string SrsExe = "simracingstudio.exe";
+    public const string SrsExe = SrsProcess + ".exe";
     public const string SrsUninstallKey = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\Studio Simulateur de Course Inc. Sim Racing Studio";
     public const int SrsApiPort = 33001;
 
