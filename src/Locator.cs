@@ -50,14 +50,14 @@ internal static class Locator
         }
 
         // 2. The game.
-        var app = FindApp(host, f.Libraries, "1237970");
+        var app = FindApp(host, f.Libraries, Bundle.GameAppId);
         if (app != null) { f.GameInstalled = true; f.GameDir = app.Value.Dir; f.GameBuildId = app.Value.BuildId; }
         if (f.GameDir != null)
         {
             string vr = Paths.VrModDir(f.GameDir);
             foreach (string rel in Bundle.VrModFiles)
-                if (!host.FileExists(Path.Combine(vr, rel))) f.VrModMissing.Add("TF2VR\\" + rel);
-            if (!host.FileExists(Path.Combine(f.GameDir, "Titanfall2VRLauncher.exe"))) f.VrModMissing.Add("Titanfall2VRLauncher.exe");
+                if (!host.FileExists(Path.Combine(vr, rel))) f.VrModMissing.Add(Bundle.VrModDir + "\\" + rel);
+            if (!host.FileExists(Path.Combine(f.GameDir, Bundle.GameLauncherExe))) f.VrModMissing.Add(Bundle.GameLauncherExe);
 
             // Both the game root and bin\x64_retail are searched, and every match is reported with
             // its full path.
@@ -65,12 +65,12 @@ internal static class Locator
                 foreach (string name in Bundle.DirectXReplacements)
                     if (host.FileExists(Path.Combine(dir, name))) f.DirectXReplaced.Add(Path.Combine(dir, name));
 
-            foreach (string old in host.ListDirs(Paths.Packages(f.GameDir), "EVROVO-Motion-*"))
-                if (!Path.GetFileName(old).Equals("EVROVO-Motion-0.3.1", StringComparison.OrdinalIgnoreCase)) f.OldPackages.Add(old);
+            foreach (string old in host.ListDirs(Paths.Packages(f.GameDir), Bundle.NorthstarOldPrefix + "*"))
+                if (!Path.GetFileName(old).Equals(Bundle.NorthstarPackage, StringComparison.OrdinalIgnoreCase)) f.OldPackages.Add(old);
         }
 
         // 3. YawVR GameLink.
-        var gl = FindApp(host, f.Libraries, "3376270");
+        var gl = FindApp(host, f.Libraries, Bundle.GameLinkAppId);
         if (gl != null)
         {
             f.GameLinkDir = gl.Value.Dir;
@@ -99,24 +99,21 @@ internal static class Locator
         }
 
         // 5. OpenXR, SimHub, SRS, .NET, processes.
-        f.OpenXrRuntime = host.RegRead(Hive.LocalMachine, @"SOFTWARE\Khronos\OpenXR\1", "ActiveRuntime") as string;
-        const string oxKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{A6E4E3AB-454E-4B79-BDCD-A11B4E1AAF4D}_is1";
-        const string manifestName = "XR_APILAYER_NOVENDOR_motion_compensation.json";
+        f.OpenXrRuntime = host.RegRead(Hive.LocalMachine, Bundle.OpenXrKey, "ActiveRuntime") as string;
         // The 64-bit view is tried before the 32-bit one; the first view with a version also
         // supplies the install folder.
         foreach (bool wow in new[] { false, true })
-            if (host.RegRead(Hive.LocalMachine, oxKey, "DisplayVersion", wow) is string v)
+            if (host.RegRead(Hive.LocalMachine, Bundle.OxrmcUninstallKey, "DisplayVersion", wow) is string v)
             {
                 f.OxrmcVersion = v;
-                f.OxrmcInstallDir = host.RegRead(Hive.LocalMachine, oxKey, "InstallLocation", wow) as string;
+                f.OxrmcInstallDir = host.RegRead(Hive.LocalMachine, Bundle.OxrmcUninstallKey, "InstallLocation", wow) as string;
                 break;
             }
-        string? expectedManifest = f.OxrmcInstallDir == null ? null : Path.Combine(f.OxrmcInstallDir, manifestName);
-        const string layerKey = @"SOFTWARE\Khronos\OpenXR\1\ApiLayers\Implicit";
-        foreach (string name in host.RegValueNames(Hive.LocalMachine, layerKey, false))
-            if (expectedManifest != null ? name.Equals(expectedManifest, StringComparison.OrdinalIgnoreCase) : name.EndsWith(Path.DirectorySeparatorChar + manifestName, StringComparison.OrdinalIgnoreCase))
+        string? expectedManifest = f.OxrmcInstallDir == null ? null : Path.Combine(f.OxrmcInstallDir, Bundle.OxrmcLayerJson);
+        foreach (string name in host.RegValueNames(Hive.LocalMachine, Bundle.ImplicitLayersKey, false))
+            if (expectedManifest != null ? name.Equals(expectedManifest, StringComparison.OrdinalIgnoreCase) : name.EndsWith(Path.DirectorySeparatorChar + Bundle.OxrmcLayerJson, StringComparison.OrdinalIgnoreCase))
             {
-                object? val = host.RegRead(Hive.LocalMachine, layerKey, name, false);
+                object? val = host.RegRead(Hive.LocalMachine, Bundle.ImplicitLayersKey, name, false);
                 // A DWORD of 0 means enabled; any other number means disabled, and a non-DWORD
                 // value leaves the state unknown (null).
                 f.OxrmcLayerEnabled = val is int i ? i == 0 : null;
@@ -124,19 +121,18 @@ internal static class Locator
             }
         // The library path inside the manifest is what the runtime actually loads.
         ReadOxrmcManifest(host, f);
-        f.OxrmcDisabledByEnv = !string.IsNullOrEmpty(host.Env("DISABLE_XR_APILAYER_NOVENDOR_motion_compensation"));
+        f.OxrmcDisabledByEnv = !string.IsNullOrEmpty(host.Env(Bundle.OxrmcDisableEnv));
         f.OxrmcGlobalIniExists = host.FileExists(paths.OxrmcGlobalIni);
         if (f.OxrmcGlobalIniExists)
             try { f.OxrmcGlobalEnabled = IniRead.Get(IniRead.Text(host.ReadAllBytes(paths.OxrmcGlobalIni)), "startup", "enabled"); }
             catch (IOException) { f.OxrmcGlobalEnabled = null; }
 
-        const string simKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{019253FE-5A17-42BE-A6B8-D71A729FA5DE}_is1";
         var sim = new List<(string? Dir, string? Version)>
         {
-            { (host.RegRead(Hive.CurrentUser, @"SOFTWARE\SimHub", "InstallDirectory") as string, host.RegRead(Hive.CurrentUser, @"SOFTWARE\SimHub", "LastInstalledVersion") as string) },
+            { (host.RegRead(Hive.CurrentUser, Bundle.SimHubUserKey, "InstallDirectory") as string, host.RegRead(Hive.CurrentUser, Bundle.SimHubUserKey, "LastInstalledVersion") as string) },
         };
         foreach (bool wow in new[] { false, true })
-            sim.Add((host.RegRead(Hive.LocalMachine, simKey, "InstallLocation", wow) as string, host.RegRead(Hive.LocalMachine, simKey, "DisplayVersion", wow) as string));
+            sim.Add((host.RegRead(Hive.LocalMachine, Bundle.SimHubUninstallKey, "InstallLocation", wow) as string, host.RegRead(Hive.LocalMachine, Bundle.SimHubUninstallKey, "DisplayVersion", wow) as string));
         // Each of version and folder is taken from the first source that has it, so the two may
         // come from different entries.
         foreach (var (reg, version) in sim)
@@ -151,37 +147,36 @@ internal static class Locator
                 catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { continue; }
                 // A folder counts only when SimHubWPF.exe is in it; a stale registry entry is
                 // skipped and the next source tried.
-                if (host.FileExists(Path.Combine(dir, "SimHubWPF.exe"))) f.SimHubDir = dir;
+                if (host.FileExists(Path.Combine(dir, Bundle.SimHubExe))) f.SimHubDir = dir;
             }
         }
         if (f.SimHubDir != null)
-            f.SimHubDirtPort = SimHubDirtPort(host, Path.Combine(f.SimHubDir, "PluginsData\\GameSettings.json"));
+            f.SimHubDirtPort = SimHubDirtPort(host, Path.Combine(f.SimHubDir, Bundle.SimHubGameSettingsRel));
 
-        const string srsKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Studio Simulateur de Course Inc. Sim Racing Studio";
         // Version and folder are taken from the same entry, and only from one whose folder holds
         // simracingstudio.exe.
         foreach (var (h, wow) in new[] { (Hive.LocalMachine, false), (Hive.LocalMachine, true), (Hive.CurrentUser, false) })
         {
-            string? raw = host.RegRead(h, srsKey, "InstallLocation", wow) as string;
+            string? raw = host.RegRead(h, Bundle.SrsUninstallKey, "InstallLocation", wow) as string;
             if (string.IsNullOrWhiteSpace(raw)) continue;
             string dir;
             try { dir = Path.GetFullPath(raw.Trim().Trim('"')); }
             catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { continue; }
-            if (!host.FileExists(Path.Combine(dir, "simracingstudio.exe"))) continue;
+            if (!host.FileExists(Path.Combine(dir, Bundle.SrsExe))) continue;
             f.SrsDir = dir;
-            f.SrsVersion = (host.RegRead(h, srsKey, "DisplayVersion", wow) as string)?.Trim();
+            f.SrsVersion = (host.RegRead(h, Bundle.SrsUninstallKey, "DisplayVersion", wow) as string)?.Trim();
             break;
         }
         if (paths.DotNetShared != null)
             f.NetCore8 = host.ListDirs(Path.Combine(paths.DotNetShared, "Microsoft.NETCore.App"), "8.*").Any();
 
-        f.Game = host.Processes("Titanfall2VRLauncher");
-        f.FlatGame = host.Processes("Titanfall2");
-        f.CrashMonitor = host.Processes("crash_monitor");
-        f.GameLink = host.Processes("YawVR GameLink");
-        f.SimHub = host.Processes("SimHubWPF");
-        f.Srs = host.Processes("simracingstudio");
-        f.Bridges = host.Processes("EVROVO-Telemetry-Bridge");
+        f.Game = host.Processes(Bundle.GameProcess);
+        f.FlatGame = host.Processes(Bundle.FlatGameProcess);
+        f.CrashMonitor = host.Processes(Bundle.CrashMonitorProcess);
+        f.GameLink = host.Processes(Bundle.GameLinkProcess);
+        f.SimHub = host.Processes(Bundle.SimHubProcess);
+        f.Srs = host.Processes(Bundle.SrsProcess);
+        f.Bridges = host.Processes(Bundle.BridgeProcess);
         f.OlderBridgesRunning = Bundle.OlderBridges.Where(n => host.Processes(n).Count > 0).ToList();
 
         // 6. Our own posture, reported rather than guessed.
@@ -229,7 +224,7 @@ internal static class Locator
             ["file_format_version"] = "1.0.0",
             ["api_layer"] = new System.Text.Json.Nodes.JsonObject
             {
-                ["name"] = "XR_APILAYER_NOVENDOR_motion_compensation",
+                ["name"] = Bundle.OxrmcLayerName,
                 ["library_path"] = f.OxrmcLibrary,
                 ["api_version"] = f.OxrmcApiVersion,
                 ["implementation_version"] = f.OxrmcImplVersion,
@@ -245,7 +240,7 @@ internal static class Locator
         try
         {
             if (!host.FileExists(file)) return null;
-            var port = System.Text.Json.Nodes.JsonNode.Parse(IniRead.Text(host.ReadAllBytes(file)))?["CodemastersDirtRally"]?["UDPPort"];
+            var port = System.Text.Json.Nodes.JsonNode.Parse(IniRead.Text(host.ReadAllBytes(file)))?[Bundle.SimHubDirtKey]?["UDPPort"];
             // A missing port gives null; a value that is not an integer throws and also gives
             // null.
             return port?.GetValue<int>();

@@ -63,8 +63,8 @@ internal sealed class MotionLink : IDisposable
             // latest detection count.
             if (line.EndsWith(" found.", StringComparison.Ordinal)) { session = true; sessionPackets = false; }
             // Whether packets arrived is captured at close, before the session flag is cleared.
-            if (line == "Titanfall 2 VR closed.") { sawClosed = true; closedAfterPackets = sessionPackets; session = false; }
-            if (line == "Waiting for a game...") session = false;
+            if (line == Bundle.BridgeGameClosedLine) { sawClosed = true; closedAfterPackets = sessionPackets; session = false; }
+            if (line == Bundle.BridgeWaitingLine) session = false;
         }
         log.Write("motion link: " + line);
     }
@@ -77,7 +77,7 @@ internal sealed class MotionLink : IDisposable
     public bool PacketsFlowing(DateTime now) { lock (gate) return lastStatusAt is DateTime t && (now - t).TotalSeconds <= 7 && lastPackets > 0; }
 
     /// <summary>True when the last thing it said was that no game was running - the eased-in standby.</summary>
-    public bool Idle { get { lock (gate) return lastEvent == "Waiting for a game..." || (!session && !sawClosed); } }
+    public bool Idle { get { lock (gate) return lastEvent == Bundle.BridgeWaitingLine || (!session && !sawClosed); } }
 
     /// <summary>It watched a game send motion and close, and then ended itself.</summary>
     public bool EasedToRest { get { lock (gate) return sawClosed && closedAfterPackets && Child.HasExited; } }
@@ -96,7 +96,7 @@ internal sealed class MotionLink : IDisposable
     }
 
     public static List<ProcInfo> OursRunning(IHost host, Paths paths)
-        => host.Processes("EVROVO-Telemetry-Bridge").Where(p => IsOurs(paths, host.ProcessImagePath(p.Pid))).ToList();
+        => host.Processes(Bundle.BridgeProcess).Where(p => IsOurs(paths, host.ProcessImagePath(p.Pid))).ToList();
 
     /// <summary>Ends a standby motion link from this package's bridge folder while no game is
     /// running: each one gets a few seconds to end by itself, and is ended only after that.
@@ -106,15 +106,14 @@ internal sealed class MotionLink : IDisposable
         var ours = OursRunning(host, paths);
         if (ours.Count == 0) return;
         // Nothing is ended while the game launcher runs, whatever state the bridge is in.
-        bool gameRunning = host.Processes("Titanfall2VRLauncher").Count > 0;
+        bool gameRunning = host.Processes(Bundle.GameProcess).Count > 0;
         if (gameRunning) { log.Write("this package's motion link is running while the game runs; left as it is"); return; }
         foreach (var p in ours)
         {
             using var h = host.Hold(p);
             if (h == null) continue;
-            // Six seconds, the same as SelfEndWaitS, is given for the process to end by itself
-            // before it is killed.
-            DateTime deadline = host.Now.AddSeconds(6);
+            // SelfEndWaitS is given for the process to end by itself before it is killed.
+            DateTime deadline = host.Now.AddSeconds(SelfEndWaitS);
             while (!h.HasExited && host.Now < deadline) host.Sleep(250);
             if (h.HasExited) { log.Write("this package's motion link (pid " + p.Pid.ToString(CultureInfo.InvariantCulture) + ") ended by itself"); continue; }
             h.Kill();

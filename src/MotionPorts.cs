@@ -116,8 +116,7 @@ namespace Titanfall2VR.Core
         // differs from its default, and none are passed when the ports are not usable.
         public static string BridgeArgs(MotionPorts p, bool simHub)
         {
-            var args = simHub ? "--no-auto --dirt on --exit-after-game"
-                              : "--no-auto --dirt off --exit-after-game";
+            var args = simHub ? Bundle.BridgeArgsSimHub : Bundle.BridgeArgsSrs;
             // Only the base flags are returned here, with no port flags.
             if (p == null || p.Refusal() != null) return args;
             // For example, srs 34000 with simhub 20779 adds only " --srs-port 34000".

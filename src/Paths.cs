@@ -56,13 +56,12 @@ namespace Titanfall2VR.Core
         // Our installed bridge ("payload bridge/...")
         public string Bridge => Path.Combine(Install, "bridge");
         /// <summary>
-        /// GetFileName drops "bridge/", so this is Bridge\EVROVO-Telemetry-Bridge.exe. That is
-        /// the same place TargetFor sends that payload file.
+        /// GetFileName drops "bridge/", so this is the same place TargetFor sends that payload file.
         /// </summary>
-        public string BridgeExe => Path.Combine(Bridge, Path.GetFileName("bridge/EVROVO-Telemetry-Bridge.exe"));
+        public string BridgeExe => Path.Combine(Bridge, Path.GetFileName(Bundle.BridgeExeRel));
 
         public string OxrmcExplicitDir => Path.Combine(Install, "oxrmc-explicit");
-        public string OxrmcExplicitJson => Path.Combine(OxrmcExplicitDir, "XR_APILAYER_NOVENDOR_motion_compensation.json");
+        public string OxrmcExplicitJson => Path.Combine(OxrmcExplicitDir, Bundle.OxrmcLayerJson);
 
         public string GameLinkProfile => Path.Combine(GameLinkProfiles, "Titanfall 2 VR.yawprofile");
 
@@ -71,7 +70,7 @@ namespace Titanfall2VR.Core
         public static string Packages(string gameDir) => gameDir == null ? null : Path.Combine(gameDir, "TF2VR", "packages");
         public static string EnabledMods(string gameDir) => gameDir == null ? null : Path.Combine(gameDir, "TF2VR", "enabledmods.json");
 
-        public static bool IsOxrmcForm(string rel) => rel == "oxrmc/own-tracker/Titanfall2VR.ini";
+        public static bool IsOxrmcForm(string rel) => rel == Bundle.OxrmcOwnTrackerRel;
 
         // Returns null when the file has no target (not installed this way, or the folder it goes to is not known).
         public string TargetFor(string rel, string gamePluginsDir, string gameDir)
@@ -85,7 +84,7 @@ namespace Titanfall2VR.Core
             if (rel.StartsWith("art/", StringComparison.Ordinal)) return null; // not installed
             // Only this one file under oxrmc-explicit/ has a target. "oxrmc-explicit/" does not
             // match "oxrmc/", so any other file there falls through to null.
-            if (rel == "oxrmc-explicit/XR_APILAYER_NOVENDOR_motion_compensation.json") return OxrmcExplicitJson;
+            if (rel == Bundle.OxrmcExplicitRel) return OxrmcExplicitJson;
             if (rel.StartsWith("bridge/", StringComparison.Ordinal)) return Path.Combine(Bridge, Sub("bridge/"));
             if (rel.StartsWith("northstar/", StringComparison.Ordinal))
                 return gameDir == null ? null : Path.Combine(Packages(gameDir), Sub("northstar/"));

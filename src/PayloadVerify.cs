@@ -167,9 +167,9 @@ namespace Titanfall2VR.Core
         /// names.
         /// </summary>
         public static bool IsTunable(string rel) =>
-            rel == "gamelink/Gameplugins/titanfall2-tuning.cfg"
-            || rel == "oxrmc/Titanfall2VR.ini"
-            || rel == "bridge/titanfall2-srs-tuning.cfg";
+            rel == Bundle.GameLinkTuningRel
+            || rel == Bundle.OxrmcGameIniRel
+            || rel == Bundle.BridgeTuningRel;
 
         // Everything installed: all files but art/ and the own-tracker OXRMC form.
         public IEnumerable<PayloadFile> Installable =>

@@ -174,7 +174,7 @@ internal sealed class State
     /// What the turn will be written with when these files go down.
     /// </summary>
     [JsonIgnore]
-    public string ConVarsInUse => ConVars ?? "+tf2vr_titan_gun_turn 0 +tf2vr_turn_speed 120";
+    public string ConVarsInUse => ConVars ?? Bundle.DefaultConVars;
 
     public const string FormGameLink = "gamelink";
     public const string FormOwn = "own";
@@ -186,7 +186,7 @@ internal sealed class State
     /// Any form other than exactly "gamelink" maps to the own-tracker path, including unknown
     /// values.
     /// </summary>
-    public static string FormRel(string form) => form is FormGameLink ? "oxrmc/Titanfall2VR.ini" : "oxrmc/own-tracker/Titanfall2VR.ini";
+    public static string FormRel(string form) => form is FormGameLink ? Bundle.OxrmcGameIniRel : Bundle.OxrmcOwnTrackerRel;
     /// <summary>Missing is exactly GameLink's folder, because that was the only place the file could be before the tool knew of the other.</summary>
     [JsonIgnore]
     public string FormInPlace => OxrmcForm ?? FormGameLink;
