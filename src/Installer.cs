@@ -54,9 +54,8 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
     public DownloadItem OxrmcItem => new()
     {
         Name = "OpenXR-MotionCompensation",
-        Url = "https://github.com/BuzzteeBear/OpenXR-MotionCompensation/releases/download/" +
-              "v0.3.10.0-beta/Install_OpenXR-MotionCompensation_0.3.10.0.exe",
-        FileName = "Install_OpenXR-MotionCompensation_0.3.10.0.exe",
+        Url = Bundle.OxrmcUrl,
+        FileName = Bundle.OxrmcFileName,
         Sha256 = Bundle.OxrmcHash(host),
         Size = Bundle.OxrmcInstallerSize(host),
     };
@@ -155,7 +154,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         // then a needed install, then registration, then the settings file.
         if (f.OxrmcDisabledByEnv)
             checks.Add(new CheckRow("OpenXR-MotionCompensation", "Action needed",
-                "It is switched off by the Windows setting DISABLE_XR_APILAYER_NOVENDOR_motion_compensation" +
+                "It is switched off by the Windows setting " + Bundle.OxrmcDisableEnv +
                 ". Remove that setting, then run this again."));
         else if (f.OxrmcNeedsInstall)
             checks.Add(new CheckRow("OpenXR-MotionCompensation", "Needed",
@@ -198,7 +197,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         if (f.GameRunning)
             checks.Add(new CheckRow("The game", "Action needed", CloseGame));
         // A build id that could not be read gives no note.
-        if (f.GameBuildId != null && f.GameBuildId != "10350970")
+        if (f.GameBuildId != null && f.GameBuildId != Bundle.TestedGameBuildId)
             p.Notes.Add("The game has updated since this package was tested. If VR or motion stops working, look for a newer version of this package.");
 
         // --- what gets written -------------------------------------------------
@@ -216,7 +215,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         // ask for the layer by itself.
         var explicitManifest = Locator.ExplicitManifest(f);
         if (explicitManifest != null)
-            candidates.Add(Payload.Generated("oxrmc-explicit/XR_APILAYER_NOVENDOR_motion_compensation.json", explicitManifest));
+            candidates.Add(Payload.Generated(Bundle.OxrmcExplicitRel, explicitManifest));
         else
             // There is no copy to take yet: it is written once its installer has run.
             p.ExplicitAfterOxrmc = !f.OxrmcDisabledByEnv && f.OxrmcNeedsInstall;
@@ -295,7 +294,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         // Only an existing install with a reset has kept forms to let go, and only those on disk
         // are listed.
         if (!fresh && opt.ResetTuned)
-            p.KeptFormsOut.AddRange(new[] { "gamelink", "own" }.Select(fm => Player.KeptForm(paths, fm)).Where(host.FileExists));
+            p.KeptFormsOut.AddRange(new[] { State.FormGameLink, State.FormOwn }.Select(fm => Player.KeptForm(paths, fm)).Where(host.FileExists));
 
         return p;
     }
@@ -306,7 +305,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
     {
         // Only the per-game settings file is swapped for the chosen form. If the payload has no
         // file for that form, the plain file is used.
-        if (pf.Rel == "oxrmc/Titanfall2VR.ini")
+        if (pf.Rel == Bundle.OxrmcGameIniRel)
             return payload.Get(State.FormRel(form)) ?? pf;
         return pf;
     }
@@ -426,12 +425,12 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
                   " GameLink's own settings are never changed.");
 
         var bridgeFiles = plan.Writes.Where(s => s.File.Rel.StartsWith("bridge/", StringComparison.Ordinal)).ToList();
-        if (bridgeFiles.Any(s => s.File.Rel == "bridge/EVROVO-Telemetry-Bridge.exe"))
+        if (bridgeFiles.Any(s => s.File.Rel == Bundle.BridgeExeRel))
             o.Add("Put the motion link (the EVROVO Telemetry Bridge, which sends the game's motion to Sim Racing Studio or SimHub) in " + paths.Bridge +
                   ". With Sim Racing Studio or SimHub chosen on the Play page, Play starts it out of sight once the game is running, and it closes by itself when the game closes.");
-        if (bridgeFiles.Any(s => s.File.Rel == "bridge/titanfall2-srs-tuning.cfg"))
-            o.Add("Put its motion settings file (" + Path.GetFileName("bridge/titanfall2-srs-tuning.cfg") + ") there too." +
-                  (bridgeFiles.Any(s => s.File.Rel == "bridge/titanfall2-srs-tuning.cfg" && s.Action == FileAction.Replace)
+        if (bridgeFiles.Any(s => s.File.Rel == Bundle.BridgeTuningRel))
+            o.Add("Put its motion settings file (" + Path.GetFileName(Bundle.BridgeTuningRel) + ") there too." +
+                  (bridgeFiles.Any(s => s.File.Rel == Bundle.BridgeTuningRel && s.Action == FileAction.Replace)
                       ? " Your current one is backed up first." : ""));
 
         if (plan.Writes.Any(s => s.File.Rel.StartsWith("oxrmc/", StringComparison.Ordinal)))
@@ -439,7 +438,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
                   (plan.Writes.Any(s => s.File.Rel.StartsWith("oxrmc/", StringComparison.Ordinal) && s.Action == FileAction.Replace)
                       ? " Your current file for this game is backed up first." : ""));
 
-        if (plan.Writes.Any(s => s.File.Rel == "oxrmc-explicit/XR_APILAYER_NOVENDOR_motion_compensation.json") || plan.ExplicitAfterOxrmc)
+        if (plan.Writes.Any(s => s.File.Rel == Bundle.OxrmcExplicitRel) || plan.ExplicitAfterOxrmc)
             o.Add(ExplicitLine);
 
         foreach (var s in plan.Files.Where(s => s.Action == FileAction.KeepTuned))
@@ -620,8 +619,8 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         // GameLink is checked only for jobs that write its files. The game, its VR launcher and
         // crash_monitor are always checked.
         string? busy =
-            gameLink && host.Processes("YawVR GameLink").Count > 0 ? "GameLink was started" :
-            host.Processes("Titanfall2VRLauncher").Count > 0 || host.Processes("Titanfall2").Count > 0 || host.Processes("crash_monitor").Count > 0 ? "The game was started" :
+            gameLink && host.Processes(Bundle.GameLinkProcess).Count > 0 ? "GameLink was started" :
+            host.Processes(Bundle.GameProcess).Count > 0 || host.Processes(Bundle.FlatGameProcess).Count > 0 || host.Processes(Bundle.CrashMonitorProcess).Count > 0 ? "The game was started" :
             null;
         if (busy != null)
             throw new ApplyError(6, busy + " while this was installing, so it stopped. Close it, then run this again.");
@@ -785,7 +784,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
                 if (layerManifest == null)
                     throw new ApplyError(6, "OpenXR-MotionCompensation's layer file could not be read, so this game could not be set up to use it. " +
                         "Please reinstall OpenXR-MotionCompensation from its GitHub page, then run this again.");
-                var content = Payload.Generated("oxrmc-explicit/XR_APILAYER_NOVENDOR_motion_compensation.json", layerManifest);
+                var content = Payload.Generated(Bundle.OxrmcExplicitRel, layerManifest);
                 var step = new FileStep { File = content, Content = content, Target = paths.OxrmcExplicitJson,
                     CurrentSha = Hash.Sha256File(host, paths.OxrmcExplicitJson) };
                 step.Action = step.CurrentSha == content.Sha256 ? FileAction.Same : step.CurrentSha == null ? FileAction.Create : FileAction.Replace;
@@ -1025,8 +1024,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
 
     private void RunOxrmcInstaller(Downloader dl, string exe, IUi? ui)
     {
-        if (ui != null) ui.Status("Installing OpenXR-MotionCompensation: Windows will ask for permission. Then its own installer opens: read and accept its licence, " +
-            "keep its suggested choices and click Install. It also asks whether to open its readme.");
+        if (ui != null) ui.Status("Installing OpenXR-MotionCompensation: " + OxrmcInstallerSteps);
         // One installer log per run, named by the time to the second, in the logs folder, which is
         // made and journalled first.
         var inno = Path.Combine(paths.Logs, "oxrmc-install-" + host.Now.ToString("yyyyMMdd-HHmmss", Inv) + ".log");

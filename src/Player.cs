@@ -32,9 +32,9 @@ namespace Titanfall2VR.Core
         // The motion programs that may drive the rig, by their process names.
         private static readonly (Motion Motion, string Process)[] MotionPrograms =
         {
-            (Motion.GameLink, "YawVR GameLink"),
-            (Motion.SimHub, "SimHubWPF"),
-            (Motion.Srs, "simracingstudio"),
+            (Motion.GameLink, GameLinkProcess),
+            (Motion.SimHub, SimHubProcess),
+            (Motion.Srs, SrsProcess),
         };
 
         public Player(IHost host, Paths paths, Payload payload, Log log, Options opt)
@@ -114,7 +114,7 @@ namespace Titanfall2VR.Core
             // The explicit layer file is skipped because ExplicitLayer writes it again whenever it
             // differs from the installed library's copy, so a change there is not drift. GameLink
             // files count only when GameLink is chosen.
-            foreach (var r in st.Files.Where(r => r.Payload != "oxrmc-explicit/XR_APILAYER_NOVENDOR_motion_compensation.json"
+            foreach (var r in st.Files.Where(r => r.Payload != OxrmcExplicitRel
                                                   && (motion == Motion.GameLink || !State.IsGameLink(r))
                                                   && (withLink || !State.IsBridge(r))))
             {
@@ -159,7 +159,7 @@ namespace Titanfall2VR.Core
         // Puts the game's motion-compensation file in the form for the chosen motion program.
         public void PutOxrmcForm(State st, Motion motion, IUi ui)
         {
-            var gameIni = st.FileFor("oxrmc/Titanfall2VR.ini");
+            var gameIni = st.FileFor(OxrmcGameIniRel);
             if (gameIni is null) return;
             var chosen = State.FormFor(motion);
             var inPlace = st.FormInPlace;
@@ -176,7 +176,7 @@ namespace Titanfall2VR.Core
                 // The current file is kept only when it matches neither shipped form, which means
                 // the player edited it. A file that matches a shipped form is not kept, and any
                 // stale kept copy of that form is removed.
-                if (!(cur is null || new[] { "gamelink", "own" }.Any(fm => payload.Get(State.FormRel(fm))?.Sha256 == Hash.Sha256(cur))))
+                if (!(cur is null || new[] { State.FormGameLink, State.FormOwn }.Any(fm => payload.Get(State.FormRel(fm))?.Sha256 == Hash.Sha256(cur))))
                 { WriteWhole(keptAway, cur); log.Write($"motion compensation: your own changes to the {inPlace} form are kept at {keptAway}"); }
                 else if (host.FileExists(keptAway)) host.DeleteFile(keptAway);
                 var fromKept = host.FileExists(keptBack);
@@ -211,10 +211,10 @@ namespace Titanfall2VR.Core
                 try
                 {
                     WriteWhole(paths.OxrmcExplicitJson, location);
-                    var record = st.FileFor("oxrmc-explicit/XR_APILAYER_NOVENDOR_motion_compensation.json");
+                    var record = st.FileFor(OxrmcExplicitRel);
                     if (record is null)
                     {
-                        record = new State.FileRecord { Payload = "oxrmc-explicit/XR_APILAYER_NOVENDOR_motion_compensation.json", Target = paths.OxrmcExplicitJson };
+                        record = new State.FileRecord { Payload = OxrmcExplicitRel, Target = paths.OxrmcExplicitJson };
                         st.Files.Add(record);
                     }
                     record.Sha256 = want;
@@ -246,19 +246,19 @@ namespace Titanfall2VR.Core
                     if (node is not JsonArray array) { why = $"'{key}' is not a list"; return null; }
                     foreach (var a in array)
                         parts.Add((a?.GetValue<string>() ?? "")
-                            .Replace("{profile}", "TF2VR")
-                            .Replace("{width}", "1280").Replace("{height}", "720")
-                            .Replace("{sound}", "1"));
+                            .Replace("{profile}", VrModProfile)
+                            .Replace("{width}", LaunchWidth).Replace("{height}", LaunchHeight)
+                            .Replace("{sound}", LaunchSound));
                 }
             }
             catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidOperationException or FormatException)
             { why = ex.Message.Split('.')[0]; return null; }
             // Console settings come after the mod's arguments, so they follow them on the line.
             parts.AddRange(ConVarLine.Tokens(conVars));
-            var profile = Path.Combine(gameDir, "TF2VR");
+            var profile = Path.Combine(gameDir, VrModDir);
             // As an example, with gameDir C:\G the line starts with "C:\G\TF2VR"
             // "C:\G\Titanfall2VRLauncher.exe" and the argument parts follow, separated by spaces.
-            return $"\"{profile}\" \"{Path.Combine(gameDir, "Titanfall2VRLauncher.exe")}\" " + string.Join(" ", parts);
+            return $"\"{profile}\" \"{Path.Combine(gameDir, GameLauncherExe)}\" " + string.Join(" ", parts);
         }
 
         private bool WaitFor(string process, int seconds, IUi ui)
@@ -305,7 +305,7 @@ namespace Titanfall2VR.Core
             if (f.DirectXReplaced.Count > 0) return new RunResult(2, Installer.DirectXText(f));
             if (f.FlatGame.Count > 0) return new RunResult(2, "The flat Titanfall 2 is running. Close it, then press Play again.");
             // The build warning is shown only to a UI, and Play goes on either way.
-            if (f.GameBuildId != null && f.GameBuildId != "10350970" && ui != null)
+            if (f.GameBuildId != null && f.GameBuildId != TestedGameBuildId && ui != null)
                 ui.Status("The game has updated since this package was tested. If VR or motion stops working, look for a newer version of this package.");
             var conVars = st.ConVarsInUse;
             // Refused console settings are dropped for this start only; the settings on record are
@@ -319,13 +319,13 @@ namespace Titanfall2VR.Core
                 ui?.Status("A start of the game is already under way. Waiting up to a minute for it...");
                 log.Write("the VR mod's start helper (crash_monitor) is running without the game; waiting");
                 var waitEnd = host.Now.AddSeconds(OldCopyWaitS);
-                while (host.Now < waitEnd && host.Processes("Titanfall2VRLauncher").Count == 0 && host.Processes("crash_monitor").Count > 0)
+                while (host.Now < waitEnd && host.Processes(GameProcess).Count == 0 && host.Processes(CrashMonitorProcess).Count > 0)
                 {
                     if (ui != null && ui.Cancelled) return new RunResult(2, "Cancelled.");
                     host.Sleep(1000);
                 }
-                game = Newest(host.Processes("Titanfall2VRLauncher"));
-                if (game is null && host.Processes("crash_monitor").Count > 0)
+                game = Newest(host.Processes(GameProcess));
+                if (game is null && host.Processes(CrashMonitorProcess).Count > 0)
                     return new RunResult(2, "The VR mod's start helper (crash_monitor) is running, but the game did not start. Close it in Task Manager, then press Play again.");
             }
             // The existing flag records whether the game was already running before this Play. It
@@ -388,9 +388,9 @@ namespace Titanfall2VR.Core
             if (isLink && !f.GameLinkRunning)
             {
                 ui?.Status("Starting GameLink...");
-                host.OpenUrl("steam://rungameid/3376270");
+                host.OpenUrl("steam://rungameid/" + GameLinkAppId);
                 log.Write("started GameLink through Steam");
-                if (!WaitFor("YawVR GameLink", GameLinkWaitS, ui)) return new RunResult(2, "GameLink did not start. Start it from Steam, then press Play again.");
+                if (!WaitFor(GameLinkProcess, GameLinkWaitS, ui)) return new RunResult(2, "GameLink did not start. Start it from Steam, then press Play again.");
                 // Only a fresh game start asks for the chair click. When auto-connect is known to
                 // be on, the question is skipped, and it is also skipped with no UI.
                 if (f.GameLinkAutoConnect != true && !existing)
@@ -422,9 +422,9 @@ namespace Titanfall2VR.Core
                     // These variables enable the motion-compensation layer from this program's
                     // copy, and only for this start of the game.
                     var envOv = new Dictionary<string, string>
-                    { ["TF2VR_OPENXR"] = "1", ["XR_API_LAYER_PATH"] = paths.OxrmcExplicitDir,
-                      ["XR_ENABLE_API_LAYERS"] = "XR_APILAYER_NOVENDOR_motion_compensation" };
-                    var crash = Path.Combine(tools, "crash_monitor.exe");
+                    { [EnvOpenXr] = "1", [EnvLayerPath] = paths.OxrmcExplicitDir,
+                      [EnvEnableLayers] = OxrmcLayerName };
+                    var crash = Path.Combine(tools, CrashMonitorProcess + ".exe");
                     ui?.Status("Starting Titanfall 2 VR... Put your headset on.");
                     try { babysit = host.StartChild(crash, Argv, f.GameDir, envOv, EnvScrub, false); }
                     catch (Exception ex) when (ex is not GuardViolation)
@@ -436,14 +436,14 @@ namespace Titanfall2VR.Core
                     var appeared = host.Now.AddSeconds(GameWaitS);
                     // The loop ends on cancel, when the helper exits, or after GameWaitS seconds,
                     // which is 5 minutes in the message.
-                    while (host.Processes("Titanfall2VRLauncher").Count == 0)
+                    while (host.Processes(GameProcess).Count == 0)
                     {
                         if (ui != null && ui.Cancelled) return new RunResult(2, "Cancelled.");
                         if (babysit.HasExited) { log.Write($"the VR mod's start helper (crash_monitor) ended before the game started (exit code {babysit.ExitCode?.ToString() ?? "unknown"})"); return new RunResult(2, "The game did not start. Press Play again; if it keeps happening, see 'When something is wrong' in the manual."); }
                         if (host.Now >= appeared) return new RunResult(2, $"The game did not start within {GameWaitS / 60} minutes. Close it if it is still starting, then press Play again.");
                         host.Sleep(1000);
                     }
-                    game = Newest(host.Processes("Titanfall2VRLauncher"));
+                    game = Newest(host.Processes(GameProcess));
                 }
                 log.Write($"watching the game {game}");
                 if (host.IsProcessElevated(game.Pid) == true)
@@ -492,13 +492,13 @@ namespace Titanfall2VR.Core
             var motionSeen = false; var gameDataSeen = false; var linkReported = false;
             // The game is tracked by pid, so a second copy of the game does not keep the watch
             // going.
-            while (host.Processes("Titanfall2VRLauncher").Any(p => p.Pid == game.Pid))
+            while (host.Processes(GameProcess).Any(p => p.Pid == game.Pid))
             {
-                var dataLive = host.ReadMapping("Local\\Titanfall2TelemetryV1", 4) != null;
-                var status = host.ReadMapping("Local\\OXRMC_Status", 4);
-                // Bit value 4 of the first 32-bit status word marks motion compensation as active,
-                // and a mapping shorter than 4 bytes counts as off.
-                var ours = status != null && status.Length >= 4 && (BitConverter.ToInt32(status, 0) & 4) != 0;
+                var dataLive = host.ReadMapping(TelemetryMapping, 4) != null;
+                var status = host.ReadMapping(OxrmcStatusMapping, 4);
+                // OxrmcActivatedBit of the first 32-bit status word marks motion compensation as
+                // active, and a mapping shorter than 4 bytes counts as off.
+                var ours = status != null && status.Length >= 4 && (BitConverter.ToInt32(status, 0) & OxrmcActivatedBit) != 0;
                 ui?.Lights(LightName(motion), ProgramRunning(motion, link), gameData: dataLive, motion: ours);
                 if (dataLive && !gameDataSeen) { gameDataSeen = true; log.Write("the EVROVO Motion package publishes the game's data"); }
                 if (ours && !motionSeen) { motionSeen = true; log.Write("motion compensation is on"); }
@@ -547,7 +547,7 @@ namespace Titanfall2VR.Core
                 while (!link.Child.HasExited && host.Now < deadline) host.Sleep(250);
                 if (link.Child.HasExited)
                     log.Write($"the motion link closed by itself (exit code {link.Child.ExitCode?.ToString() ?? "unknown"})");
-                else if (host.Processes("Titanfall2VRLauncher").Count == 0 && link.Idle)
+                else if (host.Processes(GameProcess).Count == 0 && link.Idle)
                 {
                     link.Child.Kill();
                     // This allows up to 8 waits of 250 ms each, about 2 seconds, for the killed
@@ -560,7 +560,7 @@ namespace Titanfall2VR.Core
                 eased = link.EasedToRest;
                 if (eased) log.Write("the motion link eased the rig to rest and closed");
             }
-            var stillUp = host.Processes(motion == Motion.SimHub ? "SimHubWPF" : "simracingstudio").Count > 0;
+            var stillUp = host.Processes(motion == Motion.SimHub ? SimHubProcess : SrsProcess).Count > 0;
             return "Game closed." + (eased ? " The motion link eased your rig to rest and closed." : "") + (stillUp ? $" {MotionChoice.Name(motion)} is still running; it is yours to close." : "");
         }
 
@@ -574,9 +574,9 @@ namespace Titanfall2VR.Core
         private bool? ProgramRunning(Motion m, MotionLink link) => m switch
         {
             Motion.Srs => SrsLightOn(link),
-            Motion.SimHub => host.Processes("SimHubWPF").Count > 0
+            Motion.SimHub => host.Processes(SimHubProcess).Count > 0
                 && (link == null || link.PacketsFlowing(host.Now)),
-            Motion.GameLink => host.Processes("YawVR GameLink").Count > 0,
+            Motion.GameLink => host.Processes(GameLinkProcess).Count > 0,
             _ => null,
         };
         // Sim Racing Studio counts as on only while the link sends and its own process listens on its port.
@@ -585,7 +585,7 @@ namespace Titanfall2VR.Core
             // Packets flowing means the link is sending, and a Sim Racing Studio process listening
             // on the Sim Racing Studio port in use means the data is being received.
             if (link == null || !link.PacketsFlowing(host.Now)) return false;
-            var senders = new HashSet<int>(host.Processes("simracingstudio").Select(p => p.Pid));
+            var senders = new HashSet<int>(host.Processes(SrsProcess).Select(p => p.Pid));
             return senders.Count > 0 && host.UdpListenerPids(ports.SimRacingStudio).Any(senders.Contains);
         }
     }

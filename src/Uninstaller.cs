@@ -57,9 +57,9 @@ internal sealed class Uninstaller
             if (f.LauncherElevatedAlone)
                 b.Add("Please start this normally (double-click it, not 'Run as administrator').");
             if (f.GameRunning)
-                b.Add("Please close Titanfall 2 (and the VR mod's start helper crash_monitor, if it is still open).");
+                b.Add(Installer.CloseGame);
             if (f.GameLinkRunning && (st == null || st.TouchesGameLink))
-                b.Add("Please close GameLink: right-click its icon by the clock, then Exit. This parks your chair safely.");
+                b.Add(Installer.CloseGameLink);
             return b;
         }
 

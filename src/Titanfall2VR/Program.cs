@@ -78,7 +78,7 @@ static class Program
                                 e.Exception.GetBaseException().Message.TrimEnd('.') +
                                 ". Close the game, GameLink and any program that has " +
                                 "one of this package's files open, then run this again.",
-                    "Titanfall 2 VR + Motion", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    Bundle.Title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             };
 
             // Named per-session mutex: only the first copy in this logon session owns it, so a
@@ -87,7 +87,7 @@ static class Program
             using var mutex = new System.Threading.Mutex(true, "Local\\EVROVO.Titanfall2VR", out var owner);
             if (!owner)
             {
-                MessageBox.Show("Titanfall 2 VR + Motion is already open.", "Titanfall 2 VR + Motion",
+                MessageBox.Show("Titanfall 2 VR + Motion is already open.", Bundle.Title,
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return 0;
             }
@@ -97,7 +97,7 @@ static class Program
             if (host.SelfElevated() && !host.ShellElevated())
             {
                 MessageBox.Show("Please start this normally (double-click it, not 'Run as administrator').",
-                    "Titanfall 2 VR + Motion", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    Bundle.Title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return 9;
             }
 
@@ -107,7 +107,7 @@ static class Program
             try { real = new App(host, options); }
             catch (System.IO.InvalidDataException e)
             {
-                MessageBox.Show(e.Message, "Titanfall 2 VR + Motion", MessageBoxButtons.OK,
+                MessageBox.Show(e.Message, Bundle.Title, MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
                 return 5;
             }
