@@ -684,11 +684,11 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         var block = Running(nowFacts, plan.TouchesGameLink)
                   ?? (nowFacts.LauncherElevatedAlone ? "Please start this normally (double-click it, not 'Run as administrator')." : null);
         // These early returns come before the journal exists, so there is nothing to roll back.
-        if (block != null) return new RunResult(2, block + " Then run this again. Nothing was changed.");
+        if (block != null) return new RunResult(Codes.Blocked, block + " Then run this again. Nothing was changed.");
         // A journal left on disk means an earlier run neither committed nor rolled back, and its
         // undo has to run first.
         if (TxJournal.Exists(host, paths))
-            return new RunResult(2, "An earlier run did not finish. Start this program again: it first puts back what that run changed. Nothing was changed.");
+            return new RunResult(Codes.Blocked, "An earlier run did not finish. Start this program again: it first puts back what that run changed. Nothing was changed.");
         if (plan.LicenseRequired && plan.LicenseAccepted == null)
             return new RunResult(3, "The EVROVO Studios License Agreement was not accepted. Nothing was changed.");
 
@@ -928,7 +928,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
                 _ => "Repaired.",
             };
             if (applyNotes.Count > 0) msg += " " + string.Join(" ", applyNotes);
-            return new RunResult(0, msg);
+            return new RunResult(Codes.OK, msg);
         }
         catch (Exception e)
         {

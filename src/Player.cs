@@ -202,7 +202,7 @@ namespace Titanfall2VR.Core
         {
             var location = Locator.ExplicitManifest(f);
             if (location is null)
-                return new RunResult(2, "OpenXR-MotionCompensation was not found (or its layer file is missing). Install it again, or press Repair on this page, then press Play again.");
+                return new RunResult(Codes.Blocked, "OpenXR-MotionCompensation was not found (or its layer file is missing). Install it again, or press Repair on this page, then press Play again.");
             // The want variable holds the hash of the installed library's manifest bytes, and the
             // file is written again only when this program's copy hashes differently.
             var want = Hash.Sha256(location);
@@ -222,7 +222,7 @@ namespace Titanfall2VR.Core
                     log.Write($"motion compensation: this program's copy of the layer file was written again ({f.OxrmcLibrary})");
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                { return new RunResult(2, $"This program's copy of OpenXR-MotionCompensation's layer file could not be written ({ex.Message.TrimEnd('.')}). Press Repair, then press Play again."); }
+                { return new RunResult(Codes.Blocked, $"This program's copy of OpenXR-MotionCompensation's layer file could not be written ({ex.Message.TrimEnd('.')}). Press Repair, then press Play again."); }
             }
             // A null result means the layer file is in place and Play can go on, while any other
             // result stops Play.
@@ -288,22 +288,22 @@ namespace Titanfall2VR.Core
             var isExternal = motion == Motion.Srs || motion == Motion.SimHub;
             log.Write($"motion program (the Play page's choice): {MotionChoice.Name(motion)}");
             if (f.LauncherElevatedAlone)
-                return new RunResult(9, "Please start this normally (double-click it, not 'Run as administrator').");
+                return new RunResult(Codes.ElevatedLauncher, "Please start this normally (double-click it, not 'Run as administrator').");
             var drift = QuickCheck(st, motion);
             if (drift.Count > 0)
-                return new RunResult(2, $"Something changed your setup ({string.Join(", ", drift)}). Press Repair.");
+                return new RunResult(Codes.Blocked, $"Something changed your setup ({string.Join(", ", drift)}). Press Repair.");
             if (isLink)
             {
-                if (!f.GameLinkInstalled) return new RunResult(2, "YawVR GameLink was not found. Install it from Steam, or choose another motion program on this page.");
-                if (!f.GameLinkOnBeta) return new RunResult(2, GameLinkBetaStepsThen("press Play again"));
+                if (!f.GameLinkInstalled) return new RunResult(Codes.Blocked, "YawVR GameLink was not found. Install it from Steam, or choose another motion program on this page.");
+                if (!f.GameLinkOnBeta) return new RunResult(Codes.Blocked, GameLinkBetaStepsThen("press Play again"));
                 if (!st.Files.Any(State.IsGameLink))
-                    return new RunResult(2, GameLinkPluginMissingMessage);
+                    return new RunResult(Codes.Blocked, GameLinkPluginMissingMessage);
             }
-            if (!f.GameInstalled) return new RunResult(2, "Titanfall 2 was not found in Steam. Install it from Steam.");
-            if (!f.VrModInstalled) return new RunResult(2, $"The Titanfall 2 VR mod is missing ({string.Join(", ", f.VrModMissing)}). Install it with its own installer, then press Play again.");
-            if (!st.Files.Any(State.IsNorthstar)) return new RunResult(2, "The EVROVO Motion package is not set up yet (the VR mod came after this package). Press Repair on this page, then press Play again.");
-            if (f.DirectXReplaced.Count > 0) return new RunResult(2, Installer.DirectXText(f));
-            if (f.FlatGame.Count > 0) return new RunResult(2, "The flat Titanfall 2 is running. Close it, then press Play again.");
+            if (!f.GameInstalled) return new RunResult(Codes.Blocked, "Titanfall 2 was not found in Steam. Install it from Steam.");
+            if (!f.VrModInstalled) return new RunResult(Codes.Blocked, $"The Titanfall 2 VR mod is missing ({string.Join(", ", f.VrModMissing)}). Install it with its own installer, then press Play again.");
+            if (!st.Files.Any(State.IsNorthstar)) return new RunResult(Codes.Blocked, "The EVROVO Motion package is not set up yet (the VR mod came after this package). Press Repair on this page, then press Play again.");
+            if (f.DirectXReplaced.Count > 0) return new RunResult(Codes.Blocked, Installer.DirectXText(f));
+            if (f.FlatGame.Count > 0) return new RunResult(Codes.Blocked, "The flat Titanfall 2 is running. Close it, then press Play again.");
             // The build warning is shown only to a UI, and Play goes on either way.
             if (f.GameBuildId != null && f.GameBuildId != TestedGameBuildId && ui != null)
                 ui.Status("The game has updated since this package was tested. If VR or motion stops working, look for a newer version of this package.");
@@ -321,12 +321,12 @@ namespace Titanfall2VR.Core
                 var waitEnd = host.Now.AddSeconds(OldCopyWaitS);
                 while (host.Now < waitEnd && host.Processes(GameProcess).Count == 0 && host.Processes(CrashMonitorProcess).Count > 0)
                 {
-                    if (ui != null && ui.Cancelled) return new RunResult(2, "Cancelled.");
+                    if (ui != null && ui.Cancelled) return new RunResult(Codes.Blocked, "Cancelled.");
                     host.Sleep(1000);
                 }
                 game = Newest(host.Processes(GameProcess));
                 if (game is null && host.Processes(CrashMonitorProcess).Count > 0)
-                    return new RunResult(2, "The VR mod's start helper (crash_monitor) is running, but the game did not start. Close it in Task Manager, then press Play again.");
+                    return new RunResult(Codes.Blocked, "The VR mod's start helper (crash_monitor) is running, but the game did not start. Close it in Task Manager, then press Play again.");
             }
             // The existing flag records whether the game was already running before this Play. It
             // decides below whether an already running motion link is reused and whether the chair
@@ -390,7 +390,7 @@ namespace Titanfall2VR.Core
                 ui?.Status("Starting GameLink...");
                 host.OpenUrl("steam://rungameid/" + GameLinkAppId);
                 log.Write("started GameLink through Steam");
-                if (!WaitFor(GameLinkProcess, GameLinkWaitS, ui)) return new RunResult(2, "GameLink did not start. Start it from Steam, then press Play again.");
+                if (!WaitFor(GameLinkProcess, GameLinkWaitS, ui)) return new RunResult(Codes.Blocked, "GameLink did not start. Start it from Steam, then press Play again.");
                 // Only a fresh game start asks for the chair click. When auto-connect is known to
                 // be on, the question is skipped, and it is also skipped with no UI.
                 if (f.GameLinkAutoConnect != true && !existing)
@@ -417,7 +417,7 @@ namespace Titanfall2VR.Core
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException)
                     {
                         log.Write($"the VR mod's launch.json could not be read: {ex.Message}");
-                        return new RunResult(2, $"The VR mod's own start settings ({launch}) could not be read ({ex.Message.TrimEnd('.')}). Reinstall the VR mod, then press Play again.");
+                        return new RunResult(Codes.Blocked, $"The VR mod's own start settings ({launch}) could not be read ({ex.Message.TrimEnd('.')}). Reinstall the VR mod, then press Play again.");
                     }
                     // These variables enable the motion-compensation layer from this program's
                     // copy, and only for this start of the game.
@@ -430,7 +430,7 @@ namespace Titanfall2VR.Core
                     catch (Exception ex) when (ex is not GuardViolation)
                     {
                         log.Write($"the VR mod's start helper (crash_monitor) could not be started: {ex.Message}");
-                        return new RunResult(2, $"The game could not be started ({ex.Message.TrimEnd('.')}). Press Play again; if it keeps happening, start it once from the VR mod's own installer.");
+                        return new RunResult(Codes.Blocked, $"The game could not be started ({ex.Message.TrimEnd('.')}). Press Play again; if it keeps happening, start it once from the VR mod's own installer.");
                     }
                     log.Write($"started the game the VR mod's way (crash_monitor pid {babysit.Pid}), with motion compensation for this start" + (conVars.Length > 0 ? $" and the console settings {ConVarLine.Normal(conVars)}" : "") + $": {crash} {Argv}");
                     var appeared = host.Now.AddSeconds(GameWaitS);
@@ -438,9 +438,9 @@ namespace Titanfall2VR.Core
                     // which is 5 minutes in the message.
                     while (host.Processes(GameProcess).Count == 0)
                     {
-                        if (ui != null && ui.Cancelled) return new RunResult(2, "Cancelled.");
-                        if (babysit.HasExited) { log.Write($"the VR mod's start helper (crash_monitor) ended before the game started (exit code {babysit.ExitCode?.ToString() ?? "unknown"})"); return new RunResult(2, "The game did not start. Press Play again; if it keeps happening, see 'When something is wrong' in the manual."); }
-                        if (host.Now >= appeared) return new RunResult(2, $"The game did not start within {GameWaitS / 60} minutes. Close it if it is still starting, then press Play again.");
+                        if (ui != null && ui.Cancelled) return new RunResult(Codes.Blocked, "Cancelled.");
+                        if (babysit.HasExited) { log.Write($"the VR mod's start helper (crash_monitor) ended before the game started (exit code {babysit.ExitCode?.ToString() ?? "unknown"})"); return new RunResult(Codes.Blocked, "The game did not start. Press Play again; if it keeps happening, see 'When something is wrong' in the manual."); }
+                        if (host.Now >= appeared) return new RunResult(Codes.Blocked, $"The game did not start within {GameWaitS / 60} minutes. Close it if it is still starting, then press Play again.");
                         host.Sleep(1000);
                     }
                     game = Newest(host.Processes(GameProcess));
@@ -523,16 +523,16 @@ namespace Titanfall2VR.Core
                     log.Write("stopped watching (window closed); the game, VR and the chosen motion program are left as they are" + (stillRunning ? "; the motion link keeps running until the game closes" : ""));
                     // Cancelling here leaves the game and the link running and only stops the
                     // watching.
-                    return new RunResult(0, stillRunning ? StoppedWatchingLinkMessage : "Stopped watching.");
+                    return new RunResult(Codes.OK, stillRunning ? StoppedWatchingLinkMessage : "Stopped watching.");
                 }
                 host.Sleep(PollMs);
             }
             var gameClosedAt = host.Now;
             ui?.Lights(LightName(motion), ProgramRunning(motion, link), gameData: false, motion: false);
             log.Write("the game closed");
-            if (motion == Motion.Srs || motion == Motion.SimHub) return new RunResult(0, FinishLink(link, gameClosedAt, motion));
-            if (motion == Motion.GameLink) return new RunResult(0, "Game closed. GameLink is still running; it parks your chair.");
-            return new RunResult(0, "Game closed.");
+            if (motion == Motion.Srs || motion == Motion.SimHub) return new RunResult(Codes.OK, FinishLink(link, gameClosedAt, motion));
+            if (motion == Motion.GameLink) return new RunResult(Codes.OK, "Game closed. GameLink is still running; it parks your chair.");
+            return new RunResult(Codes.OK, "Game closed.");
         }
 
         // Gives the motion link a few seconds to close after the game, and ends it if it waits idle with no game running.

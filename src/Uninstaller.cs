@@ -104,7 +104,7 @@ internal sealed class Uninstaller
             Facts fresh = Locator.Gather(host, paths);
             List<string> blockers = Blockers(fresh, st);
             if (blockers.Count > 0)
-                return new RunResult(2, string.Join(" ", blockers) + " Then run Uninstall again. Nothing was changed.");
+                return new RunResult(Codes.Blocked, string.Join(" ", blockers) + " Then run Uninstall again. Nothing was changed.");
 
             if (st.UninstallRestored)
             {
@@ -320,7 +320,7 @@ internal sealed class Uninstaller
                     ? new RunResult(6, "Uninstalled, with " + (notes.Count + retry.Count) + " note(s): "
                         + string.Join("; ", notes.Concat(retry.ToList())) + ". The backups are kept in " + paths.Backups + "."
                         + keptText + tail)
-                    : new RunResult(0, "Uninstalled." + keptText + " Everything else was put back. The backups are kept in " + paths.Backups + "." + tail);
+                    : new RunResult(Codes.OK, "Uninstalled." + keptText + " Everything else was put back. The backups are kept in " + paths.Backups + "." + tail);
             }
 
             // Everything is back. Recorded BEFORE removing the folder: that removal can stop with this package's
@@ -426,8 +426,8 @@ internal sealed class Uninstaller
             if (stuck != null)
                 return new RunResult(6, "Uninstalled, but this package's own folder " + paths.Install + " could not be removed completely (" + stuck + "). Close any program that is using a file in it, then delete that folder." + keptText + tail);
             return keptAny
-                ? new RunResult(0, "Uninstalled." + keptText + " Everything else was put back, and nothing else of this package is left on this PC." + tail)
-                : new RunResult(0, "Uninstalled. Everything was put back, and nothing of this package is left on this PC." + tail);
+                ? new RunResult(Codes.OK, "Uninstalled." + keptText + " Everything else was put back, and nothing else of this package is left on this PC." + tail)
+                : new RunResult(Codes.OK, "Uninstalled. Everything was put back, and nothing of this package is left on this PC." + tail);
         }
 
         /// <summary>

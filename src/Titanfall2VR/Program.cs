@@ -89,7 +89,7 @@ static class Program
             {
                 MessageBox.Show("Titanfall 2 VR + Motion is already open.", Bundle.Title,
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return 0;
+                return Codes.OK;
             }
 
             // Refuse only when this process is elevated but the shell is not, so an elevated
@@ -98,7 +98,7 @@ static class Program
             {
                 MessageBox.Show("Please start this normally (double-click it, not 'Run as administrator').",
                     Bundle.Title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                return 9;
+                return Codes.ElevatedLauncher;
             }
 
             App real;
