@@ -200,17 +200,17 @@ namespace Titanfall2VR.Core
         // Writes this program's copy of the layer file again when it differs from the installed one.
         private RunResult ExplicitLayer(State st, Facts f)
         {
-            var location = Locator.ExplicitManifest(f);
-            if (location is null)
+            var layerManifest = Locator.ExplicitManifest(f);
+            if (layerManifest is null)
                 return new RunResult(Codes.Blocked, "OpenXR-MotionCompensation was not found (or its layer file is missing). Install it again, or press Repair on this page, then press Play again.");
             // The want variable holds the hash of the installed library's manifest bytes, and the
             // file is written again only when this program's copy hashes differently.
-            var want = Hash.Sha256(location);
+            var want = Hash.Sha256(layerManifest);
             if (Hash.Sha256File(host, paths.OxrmcExplicitJson) != want)
             {
                 try
                 {
-                    WriteWhole(paths.OxrmcExplicitJson, location);
+                    WriteWhole(paths.OxrmcExplicitJson, layerManifest);
                     var record = st.FileFor(OxrmcExplicitRel);
                     if (record is null)
                     {
@@ -284,15 +284,15 @@ namespace Titanfall2VR.Core
             var f = Locator.Gather(host, paths);
             ports = MotionPorts.InUse(st);
             var motion = MotionChoice.Selected(f, st);
-            var isLink = motion == Motion.GameLink;
-            var isExternal = motion == Motion.Srs || motion == Motion.SimHub;
+            var isGameLink = motion == Motion.GameLink;
+            var withLink = motion == Motion.Srs || motion == Motion.SimHub;
             log.Write($"motion program (the Play page's choice): {MotionChoice.Name(motion)}");
             if (f.LauncherElevatedAlone)
                 return new RunResult(Codes.ElevatedLauncher, "Please start this normally (double-click it, not 'Run as administrator').");
             var drift = QuickCheck(st, motion);
             if (drift.Count > 0)
                 return new RunResult(Codes.Blocked, $"Something changed your setup ({string.Join(", ", drift)}). Press Repair.");
-            if (isLink)
+            if (isGameLink)
             {
                 if (!f.GameLinkInstalled) return new RunResult(Codes.Blocked, "YawVR GameLink was not found. Install it from Steam, or choose another motion program on this page.");
                 if (!f.GameLinkOnBeta) return new RunResult(Codes.Blocked, GameLinkBetaStepsThen("press Play again"));
@@ -336,9 +336,9 @@ namespace Titanfall2VR.Core
             // drive the rig at once.
             CloseOtherMotionPrograms(motion, ui, duringRace: false);
             PutOxrmcForm(st, motion, ui);
-            var exEx = ExplicitLayer(st, f);
-            if (exEx != null) return exEx;
-            var babied = false;
+            var layerRefusal = ExplicitLayer(st, f);
+            if (layerRefusal != null) return layerRefusal;
+            var startLink = false;
             if (motion == Motion.SimHub)
             {
                 if (!f.SimHubInstalled)
@@ -359,7 +359,7 @@ namespace Titanfall2VR.Core
                 else
                     ui?.Status(f.SrsRunning ? SrsRunningMessage : SrsNotRunningMessage);
             }
-            if (isExternal)
+            if (withLink)
             {
                 foreach (var older in f.OlderBridgesRunning)
                 { ui?.Tell(OlderBridgeMessage(older)); log.Write($"{older} is running; said (the link sends nothing while it runs)"); }
@@ -376,7 +376,7 @@ namespace Titanfall2VR.Core
                 {
                     if (ours.Count > 0)
                         MotionLink.EndIdleOurs(host, paths, log);
-                    babied = true;
+                    startLink = true;
                 }
             }
             else if (motion != Motion.None && f.Bridges.Count > 0)
@@ -385,7 +385,7 @@ namespace Titanfall2VR.Core
                 log.Write($"a EVROVO Telemetry Bridge is running ({MotionChoice.Name(motion)} drives the rig); said, Play goes on");
             }
 
-            if (isLink && !f.GameLinkRunning)
+            if (isGameLink && !f.GameLinkRunning)
             {
                 ui?.Status("Starting GameLink...");
                 host.OpenUrl("steam://rungameid/" + GameLinkAppId);
@@ -400,19 +400,19 @@ namespace Titanfall2VR.Core
                 }
             }
 
-            IChild? babysit = null;
+            IChild? startHelper = null;
             try
             {
                 if (game is null)
                 {
                     var tools = Path.Combine(Paths.VrModDir(f.GameDir), "tools");
                     var launch = Path.Combine(tools, "launch.json");
-                    string Argv;
+                    string startLine;
                     try
                     {
                         // A null StartLine result is turned into a FormatException, so its reason
                         // takes the same error path as a read failure.
-                        Argv = StartLine(host.ReadAllBytes(launch), f.GameDir, conVars, out var badLine) ?? throw new FormatException(badLine);
+                        startLine = StartLine(host.ReadAllBytes(launch), f.GameDir, conVars, out var badLine) ?? throw new FormatException(badLine);
                     }
                     catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException)
                     {
@@ -421,25 +421,25 @@ namespace Titanfall2VR.Core
                     }
                     // These variables enable the motion-compensation layer from this program's
                     // copy, and only for this start of the game.
-                    var envOv = new Dictionary<string, string>
+                    var layerEnv = new Dictionary<string, string>
                     { [EnvOpenXr] = "1", [EnvLayerPath] = paths.OxrmcExplicitDir,
                       [EnvEnableLayers] = OxrmcLayerName };
                     var crash = Path.Combine(tools, CrashMonitorProcess + ".exe");
                     ui?.Status("Starting Titanfall 2 VR... Put your headset on.");
-                    try { babysit = host.StartChild(crash, Argv, f.GameDir, envOv, EnvScrub, false); }
+                    try { startHelper = host.StartChild(crash, startLine, f.GameDir, layerEnv, EnvScrub, false); }
                     catch (Exception ex) when (ex is not GuardViolation)
                     {
                         log.Write($"the VR mod's start helper (crash_monitor) could not be started: {ex.Message}");
                         return new RunResult(Codes.Blocked, $"The game could not be started ({ex.Message.TrimEnd('.')}). Press Play again; if it keeps happening, start it once from the VR mod's own installer.");
                     }
-                    log.Write($"started the game the VR mod's way (crash_monitor pid {babysit.Pid}), with motion compensation for this start" + (conVars.Length > 0 ? $" and the console settings {ConVarLine.Normal(conVars)}" : "") + $": {crash} {Argv}");
+                    log.Write($"started the game the VR mod's way (crash_monitor pid {startHelper.Pid}), with motion compensation for this start" + (conVars.Length > 0 ? $" and the console settings {ConVarLine.Normal(conVars)}" : "") + $": {crash} {startLine}");
                     var appeared = host.Now.AddSeconds(GameWaitS);
                     // The loop ends on cancel, when the helper exits, or after GameWaitS seconds,
                     // which is 5 minutes in the message.
                     while (host.Processes(GameProcess).Count == 0)
                     {
                         if (ui != null && ui.Cancelled) return new RunResult(Codes.Blocked, "Cancelled.");
-                        if (babysit.HasExited) { log.Write($"the VR mod's start helper (crash_monitor) ended before the game started (exit code {babysit.ExitCode?.ToString() ?? "unknown"})"); return new RunResult(Codes.Blocked, "The game did not start. Press Play again; if it keeps happening, see 'When something is wrong' in the manual."); }
+                        if (startHelper.HasExited) { log.Write($"the VR mod's start helper (crash_monitor) ended before the game started (exit code {startHelper.ExitCode?.ToString() ?? "unknown"})"); return new RunResult(Codes.Blocked, "The game did not start. Press Play again; if it keeps happening, see 'When something is wrong' in the manual."); }
                         if (host.Now >= appeared) return new RunResult(Codes.Blocked, $"The game did not start within {GameWaitS / 60} minutes. Close it if it is still starting, then press Play again.");
                         host.Sleep(1000);
                     }
@@ -453,11 +453,11 @@ namespace Titanfall2VR.Core
                 }
                 // The link starts only after the game process exists, because it closes by itself
                 // when the game closes.
-                var link = babied ? StartLink(f, motion, ui) : null;
+                var link = startLink ? StartLink(f, motion, ui) : null;
                 try { return Watch(ui, motion, game, link); }
                 finally { link?.Dispose(); }
             }
-            finally { babysit?.Dispose(); }
+            finally { startHelper?.Dispose(); }
         }
 
         // Starts the motion link; where .NET 8 is missing, it rolls forward to a newer runtime.
@@ -585,8 +585,8 @@ namespace Titanfall2VR.Core
             // Packets flowing means the link is sending, and a Sim Racing Studio process listening
             // on the Sim Racing Studio port in use means the data is being received.
             if (link == null || !link.PacketsFlowing(host.Now)) return false;
-            var senders = new HashSet<int>(host.Processes(SrsProcess).Select(p => p.Pid));
-            return senders.Count > 0 && host.UdpListenerPids(ports.SimRacingStudio).Any(senders.Contains);
+            var srsPids = new HashSet<int>(host.Processes(SrsProcess).Select(p => p.Pid));
+            return srsPids.Count > 0 && host.UdpListenerPids(ports.SimRacingStudio).Any(srsPids.Contains);
         }
     }
 }
