@@ -641,15 +641,15 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
     /// <summary>
     /// The record of one file, created where it has no record yet.
     /// </summary>
-    private void Record(FileStep st, (string? Backup, string? Sha, int? Attributes) b)
+    private void Record(FileStep step, (string? Backup, string? Sha, int? Attributes) b)
     {
-        var rec = state.FileFor(st.File.Rel);
+        var rec = state.FileFor(step.File.Rel);
         if (rec == null)
         {
             rec = new State.FileRecord
             {
-                Payload = st.File.Rel, Target = st.Target,
-                Tunable = st.Tunable, ExistedBefore = b.Backup != null,
+                Payload = step.File.Rel, Target = step.Target,
+                Tunable = step.Tunable, ExistedBefore = b.Backup != null,
                 OriginalBackup = b.Backup, OriginalSha256 = b.Sha,
                 OriginalAttributes = b.Backup != null ? b.Attributes : null,
             };
@@ -657,8 +657,8 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         }
         // Target and hash are refreshed on every run, but the original-backup fields are set only
         // when the record is created. They describe the file as it was before the first install.
-        rec.Target = st.Target;
-        rec.Sha256 = st.Content.Sha256;
+        rec.Target = step.Target;
+        rec.Sha256 = step.Content.Sha256;
     }
 
     // Northstar's list of enabled mods: its exact bytes are kept in the backup
@@ -816,8 +816,8 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
                 });
             }
             // Your own changes to forms that a reset lets go of.
-            foreach (var pa in plan.KeptFormsOut)
-                if (host.FileExists(pa)) RemoveFile(pa, "your own changes to a form of this game's motion-compensation file (Reset to the standard settings)");
+            foreach (var kept in plan.KeptFormsOut)
+                if (host.FileExists(kept)) RemoveFile(kept, "your own changes to a form of this game's motion-compensation file (Reset to the standard settings)");
             // Targets that moved between runs are noted in the record.
             foreach (var step in plan.Files.Where(s => plan.MovedTargets.Contains(s.File.Rel)))
             {
@@ -836,21 +836,21 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
             if (plan.Park.Count > 0)
                 EnsureStillClosed(plan.TouchesGameLink);
             var parkedFolders = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var pa in plan.Park)
+            foreach (var parked in plan.Park)
             {
                 // A file that has gone since the plan was made is skipped.
-                if (!host.FileExists(pa)) continue;
-                var stored = Path.Combine(BackupDirNow(), "parked", BackupRel(pa));
-                var sha = Hash.Sha256File(host, pa);
+                if (!host.FileExists(parked)) continue;
+                var stored = Path.Combine(BackupDirNow(), "parked", BackupRel(parked));
+                var sha = Hash.Sha256File(host, parked);
                 // The undo step is journalled before the move, so an interrupted move is still put
                 // back on rollback.
-                journal.Add(new UndoStep { Kind = "unpark", Target = pa, From = stored, Sha256 = sha });
-                host.MakeWritable(pa);
-                host.MoveFile(pa, stored);
-                state.Parked.Add(new State.ParkRecord { Original = pa, Stored = stored, Sha256 = sha });
-                manifest.Add(new { original = pa, stored, sha256 = sha, why = "an older version of the EVROVO Motion package (moved aside)" });
-                log.Write("moved aside " + pa);
-                if (PackageFolder(pa) is { } folder) parkedFolders.Add(folder);
+                journal.Add(new UndoStep { Kind = "unpark", Target = parked, From = stored, Sha256 = sha });
+                host.MakeWritable(parked);
+                host.MoveFile(parked, stored);
+                state.Parked.Add(new State.ParkRecord { Original = parked, Stored = stored, Sha256 = sha });
+                manifest.Add(new { original = parked, stored, sha256 = sha, why = "an older version of the EVROVO Motion package (moved aside)" });
+                log.Write("moved aside " + parked);
+                if (PackageFolder(parked) is { } folder) parkedFolders.Add(folder);
             }
             // A package folder whose files were all moved aside goes too.
             foreach (var folder in parkedFolders)
@@ -939,7 +939,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
             if (e is GuardViolation) throw;
             // An ApplyError carries its own code; a hash mismatch is 5, a failed download 4,
             // anything else 6.
-            int code = e is ApplyError a2 ? a2.Code : e is HashMismatchException ? 5 : e is DownloadFailedException ? 4 : 6;
+            int code = e is ApplyError applyError ? applyError.Code : e is HashMismatchException ? 5 : e is DownloadFailedException ? 4 : 6;
             string msg = e is ApplyError || e is HashMismatchException || e is DownloadFailedException
                 ? e.Message
                 : "Something went wrong: " + e.Message.TrimEnd('.') + ".";
@@ -1027,13 +1027,13 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         if (ui != null) ui.Status("Installing OpenXR-MotionCompensation: " + OxrmcInstallerSteps);
         // One installer log per run, named by the time to the second, in the logs folder, which is
         // made and journalled first.
-        var inno = Path.Combine(paths.Logs, "oxrmc-install-" + host.Now.ToString("yyyyMMdd-HHmmss", Inv) + ".log");
+        var installerLog = Path.Combine(paths.Logs, "oxrmc-install-" + host.Now.ToString("yyyyMMdd-HHmmss", Inv) + ".log");
         EnsureDir(paths.Logs);
         StillThePinnedFile(dl, OxrmcItem, exe);
         // Inno Setup switches: /SP- skips its opening "This will install" prompt, /NORESTART keeps
         // it from restarting Windows, and /LOG writes its log to the given file. The user still
         // goes through its wizard.
-        int code = host.RunShellAndWait(exe, "/SP- /NORESTART /LOG=\"" + inno + "\"");
+        int code = host.RunShellAndWait(exe, "/SP- /NORESTART /LOG=\"" + installerLog + "\"");
         log.Write("OpenXR-MotionCompensation installer exit code " + code);
         // -1223 is read as the permission prompt being declined. Any other non-zero code is
         // described from InnoCodes, or by its number.
