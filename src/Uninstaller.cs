@@ -116,17 +116,17 @@ internal sealed class Uninstaller
             }
 
             string stamp = host.Now.ToString("yyyyMMdd-HHmmss", Inv) + "-uninstall";
-            dir = System.IO.Path.Combine(paths.Backups, stamp);
+            dir = Path.Combine(paths.Backups, stamp);
             // Two uninstalls in the same second get separate folders, "-2", "-3" and so on, so no
             // earlier backup is ever overwritten or mixed with this run's.
-            for (int n = 2; host.DirExists(dir); n++) dir = System.IO.Path.Combine(paths.Backups, stamp + "-" + n);
+            for (int n = 2; host.DirExists(dir); n++) dir = Path.Combine(paths.Backups, stamp + "-" + n);
             host.CreateDir(dir);
 
             // The plugins folder is taken from the fresh scan first, then derived from GameLink's
             // folder, and only then from the facts of the plan, because GameLink may have moved or
             // been reinstalled since the plan was made.
-            string gp = fresh.GamePluginsDir
-                        ?? (fresh.GameLinkDir != null ? System.IO.Path.Combine(fresh.GameLinkDir, "Gameplugins") : null)
+            string gamePlugins = fresh.GamePluginsDir
+                        ?? (fresh.GameLinkDir != null ? Path.Combine(fresh.GameLinkDir, "Gameplugins") : null)
                         ?? planFacts?.GamePluginsDir;
             string gameDir = fresh.GameDir ?? planFacts?.GameDir;
 
@@ -143,7 +143,7 @@ internal sealed class Uninstaller
             Step("the motion link", () => MotionLink.EndIdleOurs(host, paths, log));
             foreach (State.FileRecord r in st.Files)
             {
-                string now = paths.TargetFor(r.Payload, gp, gameDir);
+                string now = paths.TargetFor(r.Payload, gamePlugins, gameDir);
                 // A file is followed to its new place only when the recorded one is missing and
                 // the package's current target differs; comparing without case matches Windows
                 // paths.
@@ -183,7 +183,7 @@ internal sealed class Uninstaller
                         // user changed since the install is left in place and only noted.
                         if (host.FileExists(r.Target) && Hash.Sha256File(host, r.Target) == r.Sha256)
                         {
-                            Stash(r.Target, gp, "this package's copy; the saved copy of the original is missing");
+                            Stash(r.Target, gamePlugins, "this package's copy; the saved copy of the original is missing");
                             notes.Add(r.Target + ": this package's copy was removed, but the file that was there before the install could not be put back (its saved copy is missing from the backup folder)");
                             return;
                         }
@@ -192,7 +192,7 @@ internal sealed class Uninstaller
                     }
                     // The package's copy is moved aside before the original goes back, so the
                     // target never holds a mix and the package's copy stays recoverable.
-                    Stash(r.Target, gp, "this package's copy, replaced by the original");
+                    Stash(r.Target, gamePlugins, "this package's copy, replaced by the original");
                     Undo.PutWhole(host, r.OriginalBackup, r.Target, r.OriginalAttributes);
                     // A hash mismatch after the restore is only noted; the file is left as
                     // written, not retried.
@@ -201,7 +201,7 @@ internal sealed class Uninstaller
                     log.Write("restored " + r.Target);
                     return;
                 }
-                Stash(r.Target, gp, "added by this package");
+                Stash(r.Target, gamePlugins, "added by this package");
                 log.Write("removed (moved to backup) " + r.Target);
                 });
             }
@@ -225,7 +225,7 @@ internal sealed class Uninstaller
                 // Whatever now sits at the original place is stashed first, because a move onto an
                 // existing file would fail.
                 if (host.FileExists(p.Original))
-                    Stash(p.Original, gp, "was in the way of the older package's file");
+                    Stash(p.Original, gamePlugins, "was in the way of the older package's file");
                 host.MoveFile(p.Stored, p.Original);
                 log.Write("put back " + p.Original);
             });
@@ -238,7 +238,7 @@ internal sealed class Uninstaller
                 Step(paths.GameLinkProfile, () =>
                 {
                 if (!host.FileExists(paths.GameLinkProfile)) return;
-                Stash(paths.GameLinkProfile, gp, "the profile GameLink made for this game's plugin");
+                Stash(paths.GameLinkProfile, gamePlugins, "the profile GameLink made for this game's plugin");
                 log.Write("removed the profile GameLink made for this game's plugin: " + paths.GameLinkProfile);
                 });
 
@@ -314,7 +314,7 @@ internal sealed class Uninstaller
             {
                 // The record is moved into this run's backup folder together with the manifest, so
                 // the backup folder shows what the install had recorded.
-                Step("state", () => Stash(paths.StateFile, gp, "install record"));
+                Step("state", () => Stash(paths.StateFile, gamePlugins, "install record"));
                 WriteManifest();
                 return notes.Count > 0 || retry.Count > 0
                     ? new RunResult(6, "Uninstalled, with " + (notes.Count + retry.Count) + " note(s): "
@@ -411,7 +411,7 @@ internal sealed class Uninstaller
             // Logging is turned off because the log file lies in the folder about to be deleted,
             // and writing to it would keep that file open or recreate it.
             log.Suppressed = true;
-            string evrovo = System.IO.Path.GetDirectoryName(paths.Install);
+            string evrovo = Path.GetDirectoryName(paths.Install);
             // The parent is removed only when the record shows this package made it, so a folder
             // the user already had is never deleted.
             bool evrovoOurs = st.CreatedDirs.Any(x => SamePath(x, evrovo));
@@ -457,7 +457,7 @@ internal sealed class Uninstaller
                     if (!self)
                     {
                         host.DeleteDirIfEmpty(paths.Install);
-                        if (evrovoOurs) host.DeleteDirIfEmpty(System.IO.Path.GetDirectoryName(paths.Install));
+                        if (evrovoOurs) host.DeleteDirIfEmpty(Path.GetDirectoryName(paths.Install));
                     }
                     // A try that succeeds clears the reason left by a failed one before it.
                     stuck = null;
@@ -523,7 +523,7 @@ internal sealed class Uninstaller
                 if (fellBack == null || SamePath(fellBack, lnk)) Put(lnk, saved, onlyOurs: true);
                 else
                 {
-                    log.Write("the folder of " + lnk + " is now " + System.IO.Path.GetDirectoryName(fellBack));
+                    log.Write("the folder of " + lnk + " is now " + Path.GetDirectoryName(fellBack));
                     // A shortcut of ours still at the recorded place is taken down too, and so is the one at the
                     // current place.
                     if (host.FileExists(lnk) && IsOurShortcut(lnk)) { Put(lnk, saved, onlyOurs: true); Put(fellBack, null, onlyOurs: true); }
@@ -580,10 +580,10 @@ internal sealed class Uninstaller
             if (!host.FileExists(path)) return;
             // Stash keeps the file's path inside the backup folder, so an entry there tells where
             // the file came from.
-            string copy = System.IO.Path.Combine(dir, "files", Rel(path, gamePlugins));
+            string copy = Path.Combine(dir, "files", Rel(path, gamePlugins));
             // An existing copy gets a ".2", ".3" suffix, so two moves of the same path in one run
             // keep both.
-            for (int n = 2; host.FileExists(copy); n++) copy = System.IO.Path.Combine(dir, "files", Rel(path, gamePlugins) + "." + n);
+            for (int n = 2; host.FileExists(copy); n++) copy = Path.Combine(dir, "files", Rel(path, gamePlugins) + "." + n);
             // The hash is taken before the move so the manifest records exactly what was moved.
             string sha256 = Hash.Sha256File(host, path);
             host.MakeWritable(path);
@@ -594,8 +594,8 @@ internal sealed class Uninstaller
         /// <summary>Keeps the given contents of a file in the backup folder, and notes it in the manifest once the copy is written.</summary>
         private void KeepInBackup(string path, byte[] bytes, string gamePlugins, string why)
         {
-            string copy = System.IO.Path.Combine(dir, "files", Rel(path, gamePlugins));
-            for (int n = 2; host.FileExists(copy); n++) copy = System.IO.Path.Combine(dir, "files", Rel(path, gamePlugins) + "." + n);
+            string copy = Path.Combine(dir, "files", Rel(path, gamePlugins));
+            for (int n = 2; host.FileExists(copy); n++) copy = Path.Combine(dir, "files", Rel(path, gamePlugins) + "." + n);
             host.WriteAllBytesDurable(copy, bytes);
             manifest.Add(new { path, copy, sha256 = Hash.Sha256(bytes), why });
         }
@@ -629,20 +629,20 @@ internal sealed class Uninstaller
         /// <summary>Path of an absolute path — under %APPDATA%, %LOCALAPPDATA% or the plugins folder, so the layout inside the backup folder tells each file's full path.</summary>
         private string Rel(string path, string gamePlugins)
         {
-            string full = System.IO.Path.GetFullPath(path);
+            string full = Path.GetFullPath(path);
             string Under(string root, string label)
             {
                 // The root gets a single trailing backslash, so a sibling whose name starts with
                 // the root's name does not count as inside it.
-                if (root == null || !full.StartsWith(System.IO.Path.GetFullPath(root).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
-                return System.IO.Path.Combine(label, full.Substring(System.IO.Path.GetFullPath(root).TrimEnd(System.IO.Path.DirectorySeparatorChar).Length + 1));
+                if (root == null || !full.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return null;
+                return Path.Combine(label, full.Substring(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar).Length + 1));
             }
             // Example: C:\Games\x.dll, under none of the roots, becomes C\Games\x.dll; the drive
             // colon is dropped because it cannot appear in a path inside the backup folder.
             return Under(paths.AppData, "APPDATA")
                    ?? Under(paths.LocalAppData, "LOCALAPPDATA")
                    ?? Under(gamePlugins, "GameLink-Gameplugins")
-                   ?? full.Replace(":", "").TrimStart(System.IO.Path.DirectorySeparatorChar);
+                   ?? full.Replace(":", "").TrimStart(Path.DirectorySeparatorChar);
         }
 
         private void WriteManifest()
@@ -650,7 +650,7 @@ internal sealed class Uninstaller
             // The manifest also lists the failed steps and the notes, so a backup folder explains
             // itself without the log.
             string json = JsonSerializer.Serialize(new { entries = manifest, left = retry, notes }, new JsonSerializerOptions { WriteIndented = true });
-            host.WriteAllBytesDurable(System.IO.Path.Combine(dir, "manifest.json"), System.Text.Encoding.UTF8.GetBytes(json));
+            host.WriteAllBytesDurable(Path.Combine(dir, "manifest.json"), System.Text.Encoding.UTF8.GetBytes(json));
         }
         private void RemoveEmpty(string d)
         {
