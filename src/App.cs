@@ -163,7 +163,7 @@ internal sealed class App
         if (!MotionChoice.Installed(f, m))
             return new RunResult(Codes.Blocked, MotionChoice.Name(m) + " is not installed on this PC, so it cannot be chosen.");
         // Read before the change, only for the "was" part of the log line.
-        Motion who = MotionChoice.Selected(f, st);
+        Motion before = MotionChoice.Selected(f, st);
         // Compares the stored id. The save is skipped only when this exact id is already recorded,
         // whatever Selected reported.
         if (st.MotionProgram == MotionChoice.Id(m))
@@ -177,7 +177,7 @@ internal sealed class App
             st.MotionProgram = previous;
             return new RunResult(6, "The choice could not be saved (" + e.Message.TrimEnd('.') + "). Nothing was changed.");
         }
-        Log.Write("motion program chosen on the Play page: " + MotionChoice.Name(m) + " (was " + MotionChoice.Name(who) + "); no file installed or removed");
+        Log.Write("motion program chosen on the Play page: " + MotionChoice.Name(m) + " (was " + MotionChoice.Name(before) + "); no file installed or removed");
         return new RunResult(Codes.OK, MotionChoice.Name(m) + " is chosen. The next Play uses it.");
     }
 
@@ -396,13 +396,12 @@ internal sealed class App
                 // Takes a named program if there is one, otherwise the one Selected reports for
                 // the install record.
                 Motion would = (MotionChoice.Parse(Opt.Motion) is { } w && w != Motion.None) ? w : MotionChoice.Selected(f, st);
-                Action<string> pr = print;
                 switch (would)
                 {
-                    case Motion.GameLink: pr("PLAN: start GameLink if needed, start the game the VR mod's way with motion compensation and the console settings, watch until the game exits."); break;
+                    case Motion.GameLink: print("PLAN: start GameLink if needed, start the game the VR mod's way with motion compensation and the console settings, watch until the game exits."); break;
                     case Motion.SimHub:
-                    case Motion.Srs: pr("PLAN: start the game the VR mod's way with motion compensation and the console settings, start the motion link for " + MotionChoice.Name(would) + " out of sight once the game runs, watch until the game exits (the other motion programs are closed; " + MotionChoice.Name(would) + " is never started or closed)."); break;
-                    default: pr("PLAN: start the game the VR mod's way with motion compensation and the console settings, watch until the game exits."); break;
+                    case Motion.Srs: print("PLAN: start the game the VR mod's way with motion compensation and the console settings, start the motion link for " + MotionChoice.Name(would) + " out of sight once the game runs, watch until the game exits (the other motion programs are closed; " + MotionChoice.Name(would) + " is never started or closed)."); break;
+                    default: print("PLAN: start the game the VR mod's way with motion compensation and the console settings, watch until the game exits."); break;
                 }
                 return Codes.OK;
             }
@@ -503,10 +502,10 @@ internal sealed class HeadlessUi(Action<string> print, bool yes) : IUi
     /// </summary>
     public string? ChooseFile(string title, string what) { print("CHOOSE-FILE: " + what + " -> (none)"); return null; }
     // Changes only, so repeated updates do not flood the output.
-    public void Lights(string? program, bool? running, bool? vr, bool? mc)
+    public void Lights(string? program, bool? running, bool? gameData, bool? motion)
     {
         string line = (program != null ? program + " " + On(running) + ", " : "")
-            + "game data " + On(vr) + ", motion compensation " + On(mc);
+            + "game data " + On(gameData) + ", motion compensation " + On(motion);
         // lastLights starts null, so the first call always prints.
         if (line != lastLights) { print("LIGHTS: " + line); lastLights = line; }
     }
