@@ -13,8 +13,8 @@ namespace Titanfall2VR.Core
         /// The default port values are also what BridgeArgs compares against: a port equal to its
         /// default is never passed on the bridge's command line.
         /// </summary>
-        public const int DefaultSrs = 33001;
-        public const int DefaultLinkSimHub = 20779;
+        public const int DefaultSrs = Bundle.SrsApiPort;
+        public const int DefaultLinkSimHub = Bundle.SimHubDirtPort;
         public const int Lowest = 1024;      // first port that may be chosen
         public const int Highest = 65535;    // last port that exists
         // What the two ports are called in messages.

@@ -66,9 +66,9 @@ namespace Titanfall2VR.Core
         public string GameLinkProfile => Path.Combine(GameLinkProfiles, "Titanfall 2 VR.yawprofile");
 
         // ---------- under the game ----------
-        public static string VrModDir(string gameDir) => gameDir == null ? null : Path.Combine(gameDir, "TF2VR");
-        public static string Packages(string gameDir) => gameDir == null ? null : Path.Combine(gameDir, "TF2VR", "packages");
-        public static string EnabledMods(string gameDir) => gameDir == null ? null : Path.Combine(gameDir, "TF2VR", "enabledmods.json");
+        public static string VrModDir(string gameDir) => gameDir == null ? null : Path.Combine(gameDir, Bundle.VrModDir);
+        public static string Packages(string gameDir) => gameDir == null ? null : Path.Combine(gameDir, Bundle.VrModDir, "packages");
+        public static string EnabledMods(string gameDir) => gameDir == null ? null : Path.Combine(gameDir, Bundle.VrModDir, Bundle.NorthstarEnabledMods);
 
         public static bool IsOxrmcForm(string rel) => rel == Bundle.OxrmcOwnTrackerRel;
 
