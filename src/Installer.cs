@@ -149,7 +149,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
         // Only the exact pinned version counts. It decides below whether a missing settings file
         // can be put back by rerunning the pinned installer or needs a manual reinstall.
         bool oxrmcOk = f.OxrmcVersion != null && Version.TryParse(f.OxrmcVersion, out var ov) &&
-                       ov == new Version(0, 3, 10, 0);
+                       ov == Version.Parse(Bundle.OxrmcVersion);
         // The branches are exclusive and in order of precedence: the environment switch first,
         // then a needed install, then registration, then the settings file.
         if (f.OxrmcDisabledByEnv)
@@ -158,7 +158,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
                 ". Remove that setting, then run this again."));
         else if (f.OxrmcNeedsInstall)
             checks.Add(new CheckRow("OpenXR-MotionCompensation", "Needed",
-                "will be installed (version 0.3.10.0)" +
+                "will be installed (version " + Bundle.OxrmcVersion + ")" +
                 (f.OxrmcVersion != null ? "; you have " + f.OxrmcVersion : "")));
         else if (f.OxrmcLayerEnabled == null || f.OxrmcLibrary == null)
             checks.Add(new CheckRow("OpenXR-MotionCompensation", "Action needed",
@@ -171,7 +171,7 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
             p.OxrmcReinstallForIni = true;
             checks.Add(new CheckRow("OpenXR-MotionCompensation", "Needed",
                 "its own settings file is missing, so it would not start; " +
-                "its installer (version 0.3.10.0) will run again to put it back"));
+                "its installer (version " + Bundle.OxrmcVersion + ") will run again to put it back"));
         }
         else if (!f.OxrmcGlobalIniExists)
             checks.Add(new CheckRow("OpenXR-MotionCompensation", "Action needed",
@@ -403,13 +403,13 @@ internal sealed class Installer(IHost host, Paths paths, Payload payload, Log lo
 
         if (plan.NeedOxrmc)
             o.Add((plan.OxrmcReinstallForIni
-                      ? "Run the installer of OpenXR-MotionCompensation 0.3.10.0 again, to put back its missing settings file. "
-                      : "Install OpenXR-MotionCompensation 0.3.10.0 (by BuzzteeBear, licence: GNU LGPL 2.1) from its official GitHub page. ") +
+                      ? "Run the installer of OpenXR-MotionCompensation " + Bundle.OxrmcVersion + " again, to put back its missing settings file. "
+                      : "Install OpenXR-MotionCompensation " + Bundle.OxrmcVersion + " (by BuzzteeBear, licence: GNU LGPL 2.1) from its official GitHub page. ") +
                   OxrmcInstallerSteps);
 
         var packageFiles = plan.Writes.Where(s => s.File.Rel.StartsWith("northstar/", StringComparison.Ordinal)).ToList();
         if (packageFiles.Count > 0)
-            o.Add("Add the EVROVO Motion package (EVROVO-Motion-0.3.1, " + packageFiles.Count +
+            o.Add("Add the EVROVO Motion package (" + Bundle.NorthstarPackage + ", " + packageFiles.Count +
                   " file(s)) to the VR mod's Northstar packages folder. It reads the game's motion while you play; it changes nothing of the VR mod." +
                   (packageFiles.Any(s => s.Action == FileAction.Replace) ? " The files already there are backed up first." : ""));
 
