@@ -128,17 +128,17 @@ internal sealed class Downloader
                     if (item.Size > 0 && ui != null)
                         ui.Progress((int)(total * 100 / item.Size));
                 }
-                string got = Convert.ToHexString(sha256.GetHashAndReset()).ToLowerInvariant();
-                string got2 = Convert.ToHexString(sha512.GetHashAndReset()).ToLowerInvariant();
+                string gotSha256 = Convert.ToHexString(sha256.GetHashAndReset()).ToLowerInvariant();
+                string gotSha512 = Convert.ToHexString(sha512.GetHashAndReset()).ToLowerInvariant();
                 // The file is closed before the refusal or the move, so the later rename is not
                 // blocked by an open handle.
                 file.Dispose();
                 // The SHA-512 is always computed but only compared when one is pinned.
-                if (total != item.Size || got != item.Sha256
-                    || (item.Sha512 != null && got2 != item.Sha512))
+                if (total != item.Size || gotSha256 != item.Sha256
+                    || (item.Sha512 != null && gotSha512 != item.Sha512))
                 {
-                    log.Write("download: " + item.Name + " REFUSED: " + total + " bytes, sha256 " + got
-                        + (item.Sha512 != null ? ", sha512 " + got2 : "")
+                    log.Write("download: " + item.Name + " REFUSED: " + total + " bytes, sha256 " + gotSha256
+                        + (item.Sha512 != null ? ", sha512 " + gotSha512 : "")
                         + " (pinned " + item.Size + " bytes, " + item.Sha256
                         + (item.Sha512 != null ? ", " + item.Sha512 : "") + ")");
                     throw new HashMismatchException(item.Name);
