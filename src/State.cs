@@ -179,9 +179,9 @@ internal sealed class State
     public const string FormGameLink = "gamelink";
     public const string FormOwn = "own";
     /// <summary>
-    /// Any motion other than the default gets its own tracker folder; the default uses GameLink's.
+    /// Any motion other than GameLink gets its own tracker folder; GameLink uses GameLink's.
     /// </summary>
-    public static string FormFor(Motion m) => m != default(Motion) ? FormOwn : FormGameLink;
+    public static string FormFor(Motion m) => m != Motion.GameLink ? FormOwn : FormGameLink;
     /// <summary>
     /// Any form other than exactly "gamelink" maps to the own-tracker path, including unknown
     /// values.
