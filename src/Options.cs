@@ -26,7 +26,7 @@ internal sealed class Options
     public bool Play;
     public bool Repair;
     public bool Uninstall;
-    public bool Recover;          // apply a reviewed recovery package
+    public bool Recover;          // only put back what an unfinished run changed
     public bool ResetTuned;
     public bool SnapshotScreens;
 
