@@ -109,7 +109,8 @@ internal sealed class Downloader
             using (IncrementalHash sha512 = IncrementalHash.CreateHash(HashAlgorithmName.SHA512))
             {
                 byte[] buffer = new byte[65536];
-                long total = 0, n;
+                long total = 0;
+                int n;
                 while ((n = body.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     // Cancel is checked once per 64 KiB block; the throw reaches the finally,
@@ -120,9 +121,9 @@ internal sealed class Downloader
                     // Reading stops once more than Size bytes arrive; total is then over Size, so
                     // the check below refuses the file.
                     if (total > item.Size) break; // counted, then judged below with the rest
-                    file.Write(buffer, 0, (int)n);
-                    sha256.AppendData(buffer, 0, (int)n);
-                    sha512.AppendData(buffer, 0, (int)n);
+                    file.Write(buffer, 0, n);
+                    sha256.AppendData(buffer, 0, n);
+                    sha512.AppendData(buffer, 0, n);
                     // A Size of 0 would divide by zero. Example: 32768 of 131072 bytes gives 25
                     // percent.
                     if (item.Size > 0 && ui != null)
