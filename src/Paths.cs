@@ -33,10 +33,10 @@ namespace Titanfall2VR.Core
             p.SettingsDat = Path.Combine(p.GameLinkData, "settings.dat");
             p.GameLinkProfiles = Path.Combine(p.GameLinkData, "Profiles");
             p.OxrmcDir = Path.Combine(p.LocalAppData, "OpenXR-MotionCompensation");
-            p.OxrmcGameIni = Path.Combine(p.OxrmcDir, "Titanfall2VR.ini");
+            p.OxrmcGameIni = Path.Combine(p.OxrmcDir, Bundle.OxrmcGameIniName);
             p.OxrmcGlobalIni = Path.Combine(p.OxrmcDir, "OpenXR-MotionCompensation.ini");
             p.Install = Path.Combine(p.LocalAppData, "EVROVO", "Titanfall2VR");
-            p.InstalledExe = Path.Combine(p.Install, "Titanfall 2 VR Motion.exe");
+            p.InstalledExe = Path.Combine(p.Install, Bundle.ExeName);
             p.StateFile = Path.Combine(p.Install, "state.json");
             p.License = Path.Combine(p.Install, "EVROVO-EULA.txt");
             p.Downloads = Path.Combine(p.Install, "downloads");
@@ -49,9 +49,9 @@ namespace Titanfall2VR.Core
             return p;
         }
 
-        public string DesktopLink => Path.Combine(Desktop, "Titanfall 2 VR Motion.lnk");
-        public string StartMenuLink => Path.Combine(StartMenu, "Titanfall 2 VR Motion.lnk");
-        public string StartMenuUninstallLink => Path.Combine(StartMenu, "Titanfall 2 VR Motion - Uninstall.lnk");
+        public string DesktopLink => Path.Combine(Desktop, Bundle.ShortcutName + ".lnk");
+        public string StartMenuLink => Path.Combine(StartMenu, Bundle.ShortcutName + ".lnk");
+        public string StartMenuUninstallLink => Path.Combine(StartMenu, Bundle.ShortcutName + " - Uninstall.lnk");
 
         // Our installed bridge ("payload bridge/...")
         public string Bridge => Path.Combine(Install, "bridge");
@@ -63,7 +63,7 @@ namespace Titanfall2VR.Core
         public string OxrmcExplicitDir => Path.Combine(Install, "oxrmc-explicit");
         public string OxrmcExplicitJson => Path.Combine(OxrmcExplicitDir, Bundle.OxrmcLayerJson);
 
-        public string GameLinkProfile => Path.Combine(GameLinkProfiles, "Titanfall 2 VR.yawprofile");
+        public string GameLinkProfile => Path.Combine(GameLinkProfiles, Bundle.GameLinkProfileName);
 
         // ---------- under the game ----------
         public static string VrModDir(string gameDir) => gameDir == null ? null : Path.Combine(gameDir, Bundle.VrModDir);
